@@ -1,0 +1,4 @@
+namespace DSACore
+{
+    public delegate void DataReceivedEvent(object sender, DataReceivedEventArgs e);
+}

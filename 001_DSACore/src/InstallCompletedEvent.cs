@@ -1,0 +1,4 @@
+namespace DSACore
+{
+    public delegate void InstallCompletedEvent(object sender, InstallCompletedEventArgs e);
+}

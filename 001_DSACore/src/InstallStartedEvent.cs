@@ -1,0 +1,4 @@
+namespace DSACore
+{
+    public delegate void InstallStartedEvent(object sender, InstallStartedEventArgs e);
+}

@@ -1,0 +1,8 @@
+namespace DSACore.Models
+{
+    public class ProductGroup
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,259 @@
+using System;
+using System.Configuration;
+using System.Collections.Generic;
+using System.Threading;
+using System.Runtime.InteropServices;
+using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace DSACore
+{
+    public static class SettingsController
+    {
+        #region Constants
+        private const string LoggingDirectoryConst = "LoggingDirectory";
+        private const string LanguageConst = "Language";
+        private const string ConcurrentDownloadsConst = "ConcurrentDownloads";
+        private const string DownloadDirectoryConst = "DownloadDirectory";
+        private const string InstallsPendingConst = "InstallsPending";
+        private const string OemModeConst = "OemMode";
+
+        private static Guid _folderDownloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
+        #endregion
+
+        #region Properties
+        public static string LogDirectory
+        {
+            get
+            {
+                var logDir = ReadSetting(LoggingDirectoryConst);
+                if (string.IsNullOrEmpty(logDir))
+                {
+                    return GetDefaultLoggingDirectory();
+                }
+                return logDir;
+            }
+            set
+            {
+                if (IsValidDirectory(value))
+                {
+                    AddUpdateAppSettings(LoggingDirectoryConst, value);
+                }
+                else
+                {
+                    throw new ArgumentException();
+                }
+            }
+        }
+
+        private static readonly List<string> _allowedLanguages = new List<string>() { "en", "fr", "de", "es", "it", "pt-BR", "ja", "ru", "ko", "zh-CN", "zh-TW" };
+        public static string Language {
+            get
+            {
+                var language = ReadSetting(LanguageConst);
+                if (string.IsNullOrEmpty(language))
+                {
+                    return GetDefaultLanguage();
+                }
+                return language;
+            }
+            set
+            {
+                if (_allowedLanguages.Contains(value))
+                {
+                    AddUpdateAppSettings(LanguageConst, value);
+                }
+                else
+                {
+                    throw new ArgumentException();
+                }
+            }
+        }
+
+        public static int ConcurrentDownloads
+        {
+            get
+            {
+                return Convert.ToInt32(ReadSetting(ConcurrentDownloadsConst));
+            }
+            set
+            {
+                if (value < 1 || value > 5)
+                {
+                    throw new ArgumentException();
+                }
+                AddUpdateAppSettings(ConcurrentDownloadsConst, value.ToString());
+            }
+        }
+
+        public static string DownloadDirectory
+        {
+            get
+            {
+                var downloadDir = ReadSetting(DownloadDirectoryConst);
+                if (string.IsNullOrEmpty(downloadDir))
+                {
+                    return GetDownloadDirectory();
+                }
+                return downloadDir;
+            }
+            set
+            {
+                if (IsValidDirectory(value))
+                {
+                    AddUpdateAppSettings(DownloadDirectoryConst, value);
+                }
+                else
+                {
+                    throw new ArgumentException();
+                }
+            }
+        }
+
+        public static bool InstallsPending
+        {
+            get
+            {
+                return Convert.ToBoolean(ReadSetting(InstallsPendingConst));
+            }
+            set
+            {
+                AddUpdateAppSettings(InstallsPendingConst, value.ToString());
+            }
+        }
+
+        public static bool OemMode
+        {
+            get
+            {
+                bool oemMode;
+                if (bool.TryParse(ReadSetting(OemModeConst), out oemMode))
+                {
+                    return oemMode;
+                }
+                return false;
+            }
+        }
+
+        public static string DsaVersion
+        {
+            get;
+            set;
+        }
+        #endregion
+
+        [DllImport("shell32.dll", CharSet = CharSet.Auto)]
+        private static extern int SHGetKnownFolderPath(ref Guid id, int flags, IntPtr token, out IntPtr path);
+
+        public static void ClearDefaults()
+        {
+            AddUpdateAppSettings(LoggingDirectoryConst, "");
+            AddUpdateAppSettings(LanguageConst, "");
+            AddUpdateAppSettings(ConcurrentDownloadsConst, "3");
+            AddUpdateAppSettings(DownloadDirectoryConst, "");
+            AddUpdateAppSettings(InstallsPendingConst, "false");
+        }
+
+        public static string GetDownloadDirectory()
+        {
+            string downloadDir = null;
+            //we need to be able to get to Vista's 'Downloads' folder 
+            //bind to Shell32.dll and add this definition in
+            if (Environment.OSVersion.Version.Major >= 6)
+            {
+                IntPtr pathDownloads = IntPtr.Zero;
+                int hr = SHGetKnownFolderPath(ref _folderDownloads, 0, IntPtr.Zero, out pathDownloads);
+                if (hr == 0)
+                {
+                    downloadDir = Marshal.PtrToStringUni(pathDownloads);
+                    Marshal.FreeCoTaskMem(pathDownloads);
+                }
+            }
+            else
+            {
+                downloadDir = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+                downloadDir = Path.Combine(downloadDir, "Intel_Drivers");
+            }
+            return downloadDir;
+        }
+
+        private static string GetDefaultLanguage()
+        {
+            var currentCulture = Thread.CurrentThread.CurrentCulture;
+            if (_allowedLanguages.Contains(currentCulture.Name))
+            {
+                return currentCulture.Name;
+            }
+            return "en";
+        }
+
+        private static string GetDefaultLoggingDirectory()
+        {
+            return Path.Combine(Path.GetTempPath(), "IntelDLM");
+        }
+
+        private static bool IsValidDirectory(string directory)
+        {
+            return (HasAccessPermission(directory, FileSystemRights.FullControl) ||
+                    HasAccessPermission(directory, FileSystemRights.Write));
+        }
+        
+        private static bool HasAccessPermission(string directory, FileSystemRights permission)
+        {
+            try
+            {
+                AuthorizationRuleCollection rules = Directory.GetAccessControl(directory).GetAccessRules(true, true, typeof(SecurityIdentifier));
+                WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
+                foreach (FileSystemAccessRule rule in rules)
+                {
+                    if (currentUser.Groups != null && currentUser.Groups.Contains(rule.IdentityReference) &&
+                        rule.FileSystemRights == permission)
+                        return true;
+                }
+            }
+            catch
+            {
+                // If an exception was hit, assume the user doesn't have permission
+            }
+            return false;
+        }
+
+        private static string ReadSetting(string key)
+        {
+            try
+            {
+                return ConfigurationManager
+                    .OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value ?? "";
+            }
+            catch (ConfigurationErrorsException)
+            {
+                LoggingController.TraceError("Unable to load application setting: " + key, false);
+                return "";
+            }
+        }
+
+        private static void AddUpdateAppSettings(string key, string value)
+        {
+            try
+            {
+                var configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                var settings = configFile.AppSettings.Settings;
+                if (settings[key] == null)
+                {
+                    settings.Add(key, value);
+                }
+                else
+                {
+                    settings[key].Value = value;
+                }
+                configFile.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection(configFile.AppSettings.SectionInformation.Name);
+            }
+            catch (ConfigurationErrorsException)
+            {
+                LoggingController.TraceError("Error writing app settings: Key:" + key + " Value: " + value, false);
+            }
+        }
+    }
+}

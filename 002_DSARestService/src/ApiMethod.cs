@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+
+namespace DSARestService
+{
+    public class ApiMethod
+    {
+        public static string RequestBodyKey = "__requestbody";
+
+        public string HttpMethod { get; }
+
+        public Version Version { get; }
+
+        public string Method { get; }
+
+        public Dictionary<string, string> Parameters { get; } = new Dictionary<string, string>();
+
+        private readonly string[] _bodyVerbs = { "PATCH", "POST", "PUT" };
+
+        public ApiMethod(string apiPath, HttpListenerRequest request)
+        {
+            HttpMethod = request.HttpMethod;
+
+            try
+            {
+                var index = apiPath.IndexOf("/", StringComparison.Ordinal);
+                var version = apiPath.Substring(1, index - 1);
+                if (!version.Contains("."))
+                {
+                    version = $"{version}.0";
+                }
+                Version = new Version(version);
+                Method = apiPath.Remove(0, index + 1).ToLowerInvariant();
+
+                if (Method == "")
+                {
+                    throw new Exception("No method found");
+                }
+
+                if (request.QueryString.HasKeys())
+                {
+                    foreach (var key in request.QueryString.AllKeys)
+                    {
+                        Parameters.Add(key.ToLowerInvariant(), request.QueryString[key]);
+                    }
+                }
+
+                if (_bodyVerbs.All(v => v != HttpMethod))
+                {
+                    return;
+                }
+
+                if (!request.HasEntityBody)
+                {
+                    return;
+                }
+
+                string s;
+                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
+                {
+                    s = reader.ReadToEnd();
+                }
+                request.InputStream.Close();
+                Parameters.Add(RequestBodyKey, s);
+            }
+            catch (Exception e)
+            {
+                throw new Exception($"{apiPath} is not a valid API call: {e}");
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using DSACore;
+using DSATray.Resources;
+
+namespace DSATray
+{
+    public class Language
+    {
+        public string Name { get; set; }
+        public LanguageSetting LanguageEnum { get; set; }
+        public string NativeName { get; set; }
+
+        public override string ToString()
+        {
+            return $"{Name} - {NativeName}";
+        }
+    }
+}

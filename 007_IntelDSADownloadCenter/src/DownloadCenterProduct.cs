@@ -1,0 +1,13 @@
+using System;
+
+namespace Intel.DSADownloadCenter
+{
+    public class DownloadCenterProduct
+    {
+        public string Model;
+
+        public Int32? ProductId;
+
+        public string ProductName;
+    }
+}
