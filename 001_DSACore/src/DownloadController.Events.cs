@@ -28,4 +28,18 @@ namespace DSACore
         public DownloadStatus StoppedState { get; set; }
         public bool WasQueued { get; set; }
     }
+
+    public class DataReceivedEventArgs : EventArgs
+    {
+        public DataReceivedEventArgs(string driverId, long bytesReceived, long totalSize)
+        {
+            DriverId = driverId;
+            BytesReceived = bytesReceived;
+            TotalSize = totalSize;
+        }
+
+        public string DriverId { get; set; }
+        public long BytesReceived { get; set; }
+        public long TotalSize { get; set; }
+    }
 }

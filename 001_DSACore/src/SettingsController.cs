@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using DSAUtility;
 
 namespace DSACore
 {

@@ -9,6 +9,7 @@ using DSACore.Models;
 using System.IO;
 using System.Globalization;
 using Driver = DSACore.Models.Driver;
+using DSAUtility;
 
 namespace DSACore
 {

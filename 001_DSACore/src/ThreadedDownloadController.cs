@@ -3,12 +3,10 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using DSACore.Models;
+using DSAUtility;
 
 namespace DSACore
 {
-    public delegate void DataReceivedEvent(object o, DataReceivedEventArgs e);
-    public delegate void DownloadStoppedEvent(object sender, DownloadStoppedEventArgs e);       
-    
     public class ThreadedDownloadController
     {
         const int FileBufferSize = 2048 * 4096; //8M
