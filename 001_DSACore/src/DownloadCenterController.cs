@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Xml;
 using DSACore.Models;
+using DSACore.WcfModels;
 using DSAUtility;
 
 namespace DSACore

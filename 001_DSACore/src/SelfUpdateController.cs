@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Diagnostics;
+using DSACore.WcfModels;
 using DSAUtility;
 
 
@@ -9,6 +10,27 @@ namespace DSACore
     public class SelfUpdateController
     {
         public static SelfUpdateController SharedInstance { get; } = new SelfUpdateController();
+
+        //Return true if no newer DSA than the running one is published, with the latest published version
+        public bool IsLatestDsa(out DsaVersionDetails latest)
+        {
+            latest = DownloadCenterController.GetLatestIduuDetails();
+            var isLatest = latest == null || latest.VersionNumber <= SettingsController.DsaVersion;
+            LoggingController.TraceInformation($"Self Update: Running {SettingsController.DsaVersion}, latest published {latest?.VersionNumber}, is latest: {isLatest}");
+            return isLatest;
+        }
+
+        //Get the details of the latest published DSA
+        public DsaVersionDetails GetVersionDetails()
+        {
+            return DownloadCenterController.GetLatestIduuDetails();
+        }
+
+        //Start DSAServiceHelper, which downloads and installs the latest DSA
+        public void Update()
+        {
+            SettingsController.StartServiceHelper(Common.SELF_UPDATE_COMMAND);
+        }
 
         //Download latest IduuInstaller, return true if downloaded properly otherwise return false
         public bool DownloadLatestIduu(string url, string folderPath)
@@ -50,8 +72,8 @@ namespace DSACore
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
                         FileName =
-                            folderPath +
-                            url.Substring(url.LastIndexOf("/", StringComparison.OrdinalIgnoreCase) + 1),
+                            Path.Combine(folderPath,
+                            url.Substring(url.LastIndexOf("/", StringComparison.OrdinalIgnoreCase) + 1)),
                         UseShellExecute = false,
                         Verb = "runas"
                     }

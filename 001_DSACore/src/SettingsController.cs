@@ -1,6 +1,9 @@
 using System;
 using System.Configuration;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Reflection;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.IO;
@@ -19,6 +22,13 @@ namespace DSACore
         private const string DownloadDirectoryConst = "DownloadDirectory";
         private const string InstallsPendingConst = "InstallsPending";
         private const string OemModeConst = "OemMode";
+        private const string RestListenerPortRangeStartConst = "RestListenerPortRangeStart";
+        private const string RestListenerPortRangeEndConst = "RestListenerPortRangeEnd";
+        private const string AutoCheckScanFrequencyConst = "AutoCheckScanFrequency";
+        private const string AutoCheckScanNextScanConst = "AutoCheckScanNextScan";
+        private const string AutoCheckScanLastScanConst = "AutoCheckScanLastScan";
+        private const string AutoCheckScanUserInitiatedConst = "AutoCheckScanUserInitiated";
+        private const string NumberUpdatesAvailableConst = "NumberUpdatesAvailable";
 
         private static Guid _folderDownloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
         #endregion
@@ -137,10 +147,131 @@ namespace DSACore
             }
         }
 
-        public static string DsaVersion
+        public static Version DsaVersion
         {
             get;
             set;
+        }
+
+        public static string DsaVersionString
+        {
+            get;
+            set;
+        }
+
+        public static short RestListenerPortRangeStart
+        {
+            get
+            {
+                return Convert.ToInt16(ReadSetting(RestListenerPortRangeStartConst));
+            }
+        }
+
+        public static short RestListenerPortRangeEnd
+        {
+            get
+            {
+                return Convert.ToInt16(ReadSetting(RestListenerPortRangeEndConst));
+            }
+        }
+
+        public static AutoCheckScanFrequency AutoCheckScanFrequency
+        {
+            get
+            {
+                AutoCheckScanFrequency frequency;
+                if (Enum.TryParse(ReadSetting(AutoCheckScanFrequencyConst), out frequency))
+                {
+                    return frequency;
+                }
+                return AutoCheckScanFrequency.Never;
+            }
+            set
+            {
+                AddUpdateAppSettings(AutoCheckScanFrequencyConst, value.ToString());
+            }
+        }
+
+        /// <summary>
+        /// The time (UTC) of the next automatic scan, DateTime.MinValue when none is set.
+        /// </summary>
+        public static DateTime AutoCheckScanNextScan
+        {
+            get
+            {
+                return ReadDateTimeSetting(AutoCheckScanNextScanConst);
+            }
+            set
+            {
+                AddUpdateAppSettings(AutoCheckScanNextScanConst, value.ToString("o"));
+            }
+        }
+
+        /// <summary>
+        /// The time (UTC) of the last scan, DateTime.MinValue when there was none.
+        /// </summary>
+        public static DateTime AutoCheckScanLastScan
+        {
+            get
+            {
+                return ReadDateTimeSetting(AutoCheckScanLastScanConst);
+            }
+            set
+            {
+                AddUpdateAppSettings(AutoCheckScanLastScanConst, value.ToString("o"));
+            }
+        }
+
+        /// <summary>
+        /// Whether the user started the last scan.
+        /// </summary>
+        public static bool AutoCheckScanUserInitiated
+        {
+            get
+            {
+                bool userInitiated;
+                return bool.TryParse(ReadSetting(AutoCheckScanUserInitiatedConst), out userInitiated) && userInitiated;
+            }
+            set
+            {
+                AddUpdateAppSettings(AutoCheckScanUserInitiatedConst, value.ToString());
+            }
+        }
+
+        public static int NumberUpdatesAvailable
+        {
+            get
+            {
+                int number;
+                return int.TryParse(ReadSetting(NumberUpdatesAvailableConst), out number) ? number : 0;
+            }
+            set
+            {
+                AddUpdateAppSettings(NumberUpdatesAvailableConst, value.ToString());
+            }
+        }
+
+        /// <summary>
+        /// The language setting: one of the allowed languages, or SystemDefault when none is set.
+        /// </summary>
+        public static LanguageSetting LanguageSetting
+        {
+            get
+            {
+                var index = _allowedLanguages.IndexOf(ReadSetting(LanguageConst));
+                return index < 0 ? LanguageSetting.SystemDefault : (LanguageSetting)index;
+            }
+            set
+            {
+                if (value == LanguageSetting.SystemDefault)
+                {
+                    AddUpdateAppSettings(LanguageConst, "");
+                }
+                else
+                {
+                    Language = _allowedLanguages[(int)value];
+                }
+            }
         }
         #endregion
 
@@ -177,6 +308,60 @@ namespace DSACore
                 downloadDir = Path.Combine(downloadDir, "Intel_Drivers");
             }
             return downloadDir;
+        }
+
+        /// <summary>
+        /// Gets the language of a setting, or for SystemDefault the allowed language nearest to a culture name, else English.
+        /// </summary>
+        public static UserLanguage GetSupportedLanguage(LanguageSetting languageSetting, string cultureName)
+        {
+            if (languageSetting != LanguageSetting.SystemDefault)
+            {
+                return (UserLanguage)languageSetting;
+            }
+
+            var index = _allowedLanguages.FindIndex(l => string.Equals(l, cultureName, StringComparison.OrdinalIgnoreCase));
+            if (index < 0)
+            {
+                var neutral = (cultureName ?? "").Split('-')[0];
+                index = _allowedLanguages.FindIndex(l => string.Equals(l.Split('-')[0], neutral, StringComparison.OrdinalIgnoreCase));
+            }
+            return index < 0 ? UserLanguage.En : (UserLanguage)index;
+        }
+
+        public static string GetSupportedLanguageString(UserLanguage language)
+        {
+            return _allowedLanguages[(int)language];
+        }
+
+        /// <summary>
+        /// Starts DSAServiceHelper in the user's session to resolve the download directory of a session.
+        /// The helper answers through the WCF call SetSessionDownloadDirectory.
+        /// </summary>
+        public static void ResolveSystemDownloadDirectory(ulong sessionId)
+        {
+            StartServiceHelper($"{Common.RESOLVE_DOWNLOAD_DIRECTORY_COMMAND} {sessionId}");
+        }
+
+        /// <summary>
+        /// Starts DSAServiceHelper, which is installed beside the running program.
+        /// </summary>
+        internal static Process StartServiceHelper(string arguments)
+        {
+            var directory = Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
+            var helperPath = Path.Combine(directory, Common.DSA_SERVICE_HELPER_EXE_FILENAME);
+            LoggingController.TraceInformation($"Starting {helperPath} {arguments}");
+            return Process.Start(new ProcessStartInfo(helperPath, arguments) { UseShellExecute = false, CreateNoWindow = true });
+        }
+
+        private static DateTime ReadDateTimeSetting(string key)
+        {
+            DateTime value;
+            if (DateTime.TryParse(ReadSetting(key), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value))
+            {
+                return value.ToUniversalTime();
+            }
+            return DateTime.MinValue;
         }
 
         private static string GetDefaultLanguage()

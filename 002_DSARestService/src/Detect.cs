@@ -1,4 +1,4 @@
-using Intel.DSADownloadCenter.ManifestTypes;
+using static Intel.DSADownloadCenter.ManifestTypes;
 using System;
 using System.Collections.Generic;
 
@@ -6,6 +6,7 @@ using DSACore;
 using DSACore.Models;
 
 using DSARestService.ClientModels;
+using Device = DSARestService.ClientModels.Device;
 using System.Threading;
 using System.Globalization;
 

@@ -50,7 +50,7 @@ namespace DSAService
                 // Initialize the logger
                 LoggingController.SkipSessionLog = true;
                 LoggingController.Initialize(SettingsController.LogDirectory, "debugFile.log");
-                DownloadController.DsaUserAgent = SettingsController.DsaVersionString;
+                DSAUtility.DownloadController.DsaUserAgent = SettingsController.DsaVersionString;
 
                 Assembly asm = Assembly.GetExecutingAssembly();
                 String fileVersion = "Unknown";

@@ -125,13 +125,13 @@ namespace DSACommunicationService
         {
             UserLanguage lang;
 
-            if (languageSetting == LanguageSetting.FromSystem)
+            if (languageSetting == LanguageSetting.SystemDefault)
             {
                 lang = SettingsController.GetSupportedLanguage(languageSetting, currentCultureName);
             }
             else
             {
-                lang = languageSetting;
+                lang = (UserLanguage)languageSetting;
             }
 
             return new LocalizationController().CultureStringFromLanguage(SettingsController.GetSupportedLanguageString(lang));
