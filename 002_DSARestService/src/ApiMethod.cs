@@ -27,7 +27,7 @@ namespace DSARestService
             try
             {
                 var index = apiPath.IndexOf("/", StringComparison.Ordinal);
-                var version = apiPath.Substring(1, index - 1);
+                var version = apiPath.Substring(0, index);
                 if (!version.Contains("."))
                 {
                     version = $"{version}.0";
