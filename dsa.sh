@@ -2,6 +2,7 @@
 # Builds DSA and runs it on this machine with the stand-ins of stubs/:
 #   ./dsa.sh start   build, bind the REST certificate, start the Download Center stand-in and the service
 #   ./dsa.sh stop    stop both, by process id
+#   ./dsa.sh restart stop and start the service alone, with its settings as installed
 #   ./dsa.sh test    start, run the tests (dotnet test DSA.sln), stop
 # Everything the run writes goes under .run/ (service files, log, downloads, Mono registry, certificates).
 set -euo pipefail
@@ -75,14 +76,18 @@ start() {
 
     rm -rf "$SERVICE_DIR"
     cp -r "$ROOT/003_DSAService/bin/Debug/net48" "$SERVICE_DIR"
-    cp "$ROOT/003_DSAService/app.config" "$SERVICE_DIR/DSAService.exe.config"
     make -s -C "$ROOT/stubs/native" OUT="$SERVICE_DIR"
 
     python3 "$ROOT/stubs/DownloadCenter/downloadcenter.py" --port "$DC_PORT" \
         --installer "$ROOT/stubs/Installer/bin/Debug/net48/setup.exe" \
-        --cert "$RUN/certs/intel.crt" --key "$RUN/certs/intel.key" > "$RUN/downloadcenter.log" 2>&1 &
+        --cert "$RUN/certs/intel.crt" --key "$RUN/certs/intel.key" --rate 1048576 > "$RUN/downloadcenter.log" 2>&1 &
     echo $! > "$RUN/downloadcenter.pid"
 
+    start_service
+}
+
+start_service() {
+    cp "$ROOT/003_DSAService/app.config" "$SERVICE_DIR/DSAService.exe.config"
     rm -f "$DSA_LOG"
     (cd "$SERVICE_DIR" && TMPDIR="$RUN/tmp" http_proxy="$DSA_PROXY" \
         mono-service -l:"$RUN/service.pid" -d:"$SERVICE_DIR" -m:DSAService DSAService.exe)
@@ -94,9 +99,10 @@ start() {
     grep -q "Successful startup" "$DSA_LOG"
 }
 
-stop() {
+# Stops the processes named, by the process ids that their start wrote
+stop_processes() {
     local name pid
-    for name in service downloadcenter; do
+    for name in "$@"; do
         if [ -f "$RUN/$name.pid" ]; then
             pid="$(cat "$RUN/$name.pid")"
             kill "$pid" 2>/dev/null || true
@@ -106,14 +112,19 @@ stop() {
     done
 }
 
+stop() {
+    stop_processes service downloadcenter
+}
+
 case "${1:-}" in
     start) start ;;
     stop) stop ;;
+    restart) stop_processes service; start_service ;;
     test)
         trap stop EXIT
         start
         make -s -C "$ROOT/stubs/native" OUT="$ROOT/tests/DSA.Tests/bin/Debug/net48"
         dotnet test "$ROOT/DSA.sln" --no-build
         ;;
-    *) echo "usage: $0 start|stop|test" >&2; exit 2 ;;
+    *) echo "usage: $0 start|stop|restart|test" >&2; exit 2 ;;
 esac

@@ -19,6 +19,7 @@ import re
 import socketserver
 import ssl
 import sys
+import time
 import zipfile
 import xml.etree.ElementTree as ET
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -38,10 +39,11 @@ class Catalog:
         self.records = {r["id"]: r for r in self.data["records"]}
 
     def file_bytes(self, record_id, entry):
-        """The content of a file of the catalog: from files/, or made from the installer stand-in."""
+        """The content of a file of the catalog: from files/, or made from the installer stand-in
+        (padded with zeros to "size" when the entry gives one, as a package carries its payload)."""
         source = entry.get("from")
         if source == "installer":
-            return self.installer
+            return self.installer.ljust(entry.get("size", 0), b"\0")
         if source == "installer-zip":
             buffer = io.BytesIO()
             with zipfile.ZipFile(buffer, "w") as archive:
@@ -144,6 +146,8 @@ class Handler(BaseHTTPRequestHandler):
             return
         if answer is None:
             self.send_page(404, "text/html", b"<html><body>Not found</body></html>", head)
+        elif isinstance(answer, bytes) and answer.startswith(b"<html>"):
+            self.send_page(200, "text/html", answer, head)
         elif isinstance(answer, ET.Element):
             body = b'<?xml version="1.0" encoding="utf-8"?>' + ET.tostring(answer, encoding="utf-8", xml_declaration=False)
             self.send_page(200, "application/xml", body, head)
@@ -172,7 +176,12 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Length", str(len(body) - start))
         self.end_headers()
         if not head:
-            self.wfile.write(body[start:])
+            # Sent at the rate of --rate bytes a second, so that a download can be watched, paused and resumed
+            chunk = 65536
+            for offset in range(start, len(body), chunk):
+                self.wfile.write(body[offset:offset + chunk])
+                if self.server.rate:
+                    time.sleep(chunk / self.server.rate)
 
     # downloadcenter.intel.com
     def download_center(self, path, query):
@@ -198,7 +207,7 @@ class Handler(BaseHTTPRequestHandler):
                    and (product is None or product in r["products"])]
         return element("Records", children=[self.record(r, language) for r in records])
 
-    def record(self, record, language, files_for_os=None):
+    def record(self, record, language):
         catalog = self.server.catalog
         text = catalog.text(record, language)
         files = []
@@ -266,7 +275,9 @@ class Handler(BaseHTTPRequestHandler):
                                                     DownloadUrl=MIRROR + v["file"], LaunchFilePath=v["launchFilePath"],
                                                     Is32BitApp=str(v["is32BitApp"]).lower())
                                              for v in catalog.data["dsaVersions"]])
-        return catalog.mirror_file(path.lstrip("/"))
+        body = catalog.mirror_file(path.lstrip("/"))
+        # A file that the mirror does not hold (moved, renamed or archived) answers with a web page
+        return body if body is not None else b"<html><body>This file has moved.</body></html>"
 
     # downloadcenteradmin.intel.com
     def admin(self, path):
@@ -285,11 +296,13 @@ def main():
     parser.add_argument("--installer", required=True, help="the installer stand-in's exe")
     parser.add_argument("--cert", required=True, help="PEM certificate for the Intel hosts")
     parser.add_argument("--key", required=True, help="PEM key of that certificate")
+    parser.add_argument("--rate", type=int, default=0, help="bytes a second for files, 0 for no limit")
     args = parser.parse_args()
 
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     server.daemon_threads = True
     server.catalog = Catalog(args.catalog, args.installer)
+    server.rate = args.rate
     server.tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     server.tls.load_cert_chain(args.cert, args.key)
     print("Download Center stand-in on 127.0.0.1:%d" % args.port, flush=True)
