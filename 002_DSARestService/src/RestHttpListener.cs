@@ -336,6 +336,7 @@ namespace DSARestService
             httpResponse.ContentEncoding = Encoding.UTF8;
             httpResponse.ContentLength64 = buffer.Length;
             httpResponse.OutputStream.Write(buffer, 0, buffer.Length);
+            httpResponse.OutputStream.Close();
 
             LoggingController.TraceInformation("{0}Sent {1} {2} {3} response".FormatWith(logPrefix, statusCode, GetMessageFromStatusCode(statusCode), body));
         }

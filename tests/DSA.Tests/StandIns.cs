@@ -55,6 +55,7 @@ namespace DSA.Tests
             var request = (HttpWebRequest)WebRequest.Create(RestUrl + path);
             request.Method = method;
             request.Proxy = null;
+            request.UserAgent = "DSA.Tests";
             if (origin != null)
             {
                 request.Headers.Add("Origin", origin);
