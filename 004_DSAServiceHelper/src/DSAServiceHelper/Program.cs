@@ -98,7 +98,7 @@ namespace DSAServiceHelper
                     }
                     catch (Exception e)
                     {
-                        ConditionalLoggingController.TraceError($"ResolveDirectory: Failed for {args[1]}: {e}");
+                        ConditionalLoggingController.TraceError($"ResolveDirectory: Failed for {args.ElementAtOrDefault(1)}: {e}");
                     }
 
                     break;
@@ -156,7 +156,7 @@ namespace DSAServiceHelper
                     }
                     catch (Exception e)
                     {
-                        ConditionalLoggingController.TraceError($"Install: Failed for {args[1]}, {args[2]}: {e}");
+                        ConditionalLoggingController.TraceError($"Install: Failed for {args.ElementAtOrDefault(1)}, {args.ElementAtOrDefault(2)}: {e}");
                     }
 
                     break;
