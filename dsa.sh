@@ -38,10 +38,11 @@ setting() {
 
 # The authority of the Download Center stand-in and its certificate for Intel's hosts
 issue_certificates() {
+    # Each authority gets its own name: Mono keeps trusted authorities by the hash of their name
     local dir="$RUN/certs"
     mkdir -p "$dir"
     if [ ! -f "$dir/intel.crt" ]; then
-        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=DSA stand-in authority" \
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=DSA stand-in authority $(date +%s%N)" \
             -keyout "$dir/ca.key" -out "$dir/ca.crt" 2>/dev/null
         openssl req -newkey rsa:2048 -nodes -subj "/CN=downloadcenter.intel.com" \
             -keyout "$dir/intel.key" -out "$dir/intel.csr" 2>/dev/null
