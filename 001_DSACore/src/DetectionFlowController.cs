@@ -69,7 +69,7 @@ namespace DSACore
                 var update = manifest == null ? null : CreateAvailableUpdate(record, manifest, downloadFile, drivers, bios, result.IntelMotherboard);
                 if (update != null)
                 {
-                    LoggingController.TraceInformation($"Detection: Record {update.RecordId} applies to {update.DeviceName}, installed {update.InstalledVersion}, available {update.Version}, update: {update.IsSelectedForDownload}");
+                    LoggingController.TraceInformation($"Detection: Record {update.RecordId} applies to {update.DeviceName}, installed {update.DisplayInstalledVersion}, available {update.DisplayVersion}, update: {update.IsSelectedForDownload}");
                     result.AvailableUpdates.Add(update);
                 }
             }
@@ -160,9 +160,7 @@ namespace DSACore
                     RecordId = record.RecordId,
                     DeviceName = deviceName,
                     ComponentType = component.Type,
-                    InstalledVersion = installedVersion,
                     DisplayInstalledVersion = masks.ApplyMaskForDisplay(installedVersion ?? "", component.VersionDisplayMask ?? "") ?? installedVersion,
-                    Version = version,
                     DisplayVersion = masks.ApplyMaskForDisplay(version ?? "", component.VersionDisplayMask ?? "") ?? version,
                     Details = record.Details ?? record.Name,
                     ReleaseDate = record.ReleaseDate ?? DateTime.MinValue,

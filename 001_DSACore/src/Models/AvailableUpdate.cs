@@ -11,9 +11,7 @@ namespace DSACore.Models
         public int RecordId { get; set; }
         public string DeviceName { get; set; }
         public ManifestTypes.ComponentType ComponentType { get; set; }
-        public string InstalledVersion { get; set; }
         public string DisplayInstalledVersion { get; set; }
-        public string Version { get; set; }
         public string DisplayVersion { get; set; }
         public string Details { get; set; }
         public DateTime ReleaseDate { get; set; }
