@@ -91,9 +91,10 @@ namespace DSACore
             var webClient = new WebClient();
             DownloadController.AddUserAgentToWebClient(webClient);
 
+            Stream response = null;
             try
             {
-                var response = webClient.OpenRead(uri);
+                response = webClient.OpenRead(uri);
 
                 var xmlDoc = new XmlDocument();
                 xmlDoc.Load(response);
@@ -106,8 +107,6 @@ namespace DSACore
                     motherboardReturned.Id = Convert.ToInt32(xmlNode[MotherboardIdNodeName].InnerText);
                     motherboardReturned.Name = xmlNode[MotherboardNameNodeName].InnerText;
                 }
-
-                response.Close();
             }
             catch (WebException)
             {
@@ -116,6 +115,11 @@ namespace DSACore
             catch (Exception e)
             {
                 LoggingController.TraceError(e.ToString(), false);
+            }
+            finally
+            {
+                response?.Close();
+                webClient.Dispose();
             }
 
             LoggingController.TraceInformation(string.Format("Motherboard Name = {0}, Motherboard Id = {1}", motherboardReturned.Name, motherboardReturned.Id));
@@ -215,8 +219,8 @@ namespace DSACore
         /// </summary>
         private static void CacheOperatingSystems()
         {
-            _osById = new Dictionary<int, DownloadCenterOperatingSystem>();
-            _osList = new List<DownloadCenterOperatingSystem>();
+            var osById = new Dictionary<int, DownloadCenterOperatingSystem>();
+            var osList = new List<DownloadCenterOperatingSystem>();
 
             var uri = new Uri(DsaXmlUrl + ApiGetOperatingSystems, UriKind.RelativeOrAbsolute);
             var osDataTable = DownloadController.ReadDataTableFromUrl(uri, OperatingSystemTableName);
@@ -234,10 +238,14 @@ namespace DSACore
                         Id = Convert.ToInt32(osDataTable.Rows[row][OperatingSystemEpmIdNodeName].ToString())
                     };
 
-                    _osById.Add(os.Id, os);
-                    _osList.Add(os);
+                    osById.Add(os.Id, os);
+                    osList.Add(os);
                 }
             }
+
+            // Cached only once complete, so that a failed download is tried again and no caller sees a partial list
+            _osList = osList;
+            _osById = osById;
         }
 
         /// <summary>
@@ -312,10 +320,11 @@ namespace DSACore
             var webClient = new WebClient();
             DownloadController.AddUserAgentToWebClient(webClient);
 
+            Stream response = null;
             try
             {
                 //Create a webclient so we can open our datafeed XML.
-                var response = webClient.OpenRead(path);
+                response = webClient.OpenRead(path);
 
                 //Create a new XML Document
                 var xmlDocument = new XmlDocument();
@@ -368,12 +377,15 @@ namespace DSACore
                         }
                     }
                 }
-
-                response.Close();
             }
             catch (WebException)
             {
                 throw;
+            }
+            finally
+            {
+                response?.Close();
+                webClient.Dispose();
             }
 
             return downloadRecords;
@@ -403,10 +415,11 @@ namespace DSACore
             var webClient = new WebClient();
             DownloadController.AddUserAgentToWebClient(webClient);
 
+            Stream response = null;
             try
             {
                 //Create a webclient so we can open our datafeed XML.
-                var response = webClient.OpenRead(path);
+                response = webClient.OpenRead(path);
 
                 //Create a new XML Document
                 var xmlDocument = new XmlDocument();
@@ -441,12 +454,15 @@ namespace DSACore
                         }
                     }
                 }
-
-                response.Close();
             }
             catch (WebException)
             {
                 throw;
+            }
+            finally
+            {
+                response?.Close();
+                webClient.Dispose();
             }
 
             return models;
@@ -547,7 +563,7 @@ namespace DSACore
             {
                 using (var response = request.GetResponse())
                 {
-                    if (!response.ResponseUri.Host.ToLower().Contains("intel.com"))
+                    if (!response.ResponseUri.Host.ToLower().EndsWith(".intel.com"))
                     {
                         throw new Exception("Invalid response URL");
                     }

@@ -35,7 +35,7 @@ namespace DSACore
 
             using (var response = request.GetResponse())
             {
-                if (!response.ResponseUri.Host.ToLower().Contains("intel.com"))
+                if (!response.ResponseUri.Host.ToLower().EndsWith(".intel.com"))
                 {
                     throw new Exception("Incorrect domain");
                 }

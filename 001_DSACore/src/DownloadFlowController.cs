@@ -86,7 +86,6 @@ namespace DSACore
                         continue;
                     }
                     download.ResumeDownload();
-                    download.PauseDownloadEvent.Set();
                     if (!_active.Contains(id))
                     {
                         Enqueue(id);

@@ -126,6 +126,7 @@ namespace DSACore
                     InstallProgressById[recordId] = new InstallStatus { Status = state };
                 }
             }
+            helper.Dispose();
         }
     }
 }

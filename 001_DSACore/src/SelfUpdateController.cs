@@ -29,7 +29,7 @@ namespace DSACore
         //Start DSAServiceHelper, which downloads and installs the latest DSA
         public void Update()
         {
-            SettingsController.StartServiceHelper(Common.SELF_UPDATE_COMMAND);
+            SettingsController.StartServiceHelper(Common.SELF_UPDATE_COMMAND).Dispose();
         }
 
         //Download latest IduuInstaller, return true if downloaded properly otherwise return false
@@ -64,7 +64,7 @@ namespace DSACore
             try
             {
                 LoggingController.TraceInformation($"Self Update: Started installation process..");
-                var newProcess = new Process
+                using (var newProcess = new Process
                 {
                     StartInfo =
                     {
@@ -77,9 +77,11 @@ namespace DSACore
                         UseShellExecute = false,
                         Verb = "runas"
                     }
-                };
-                newProcess.Start();
-                newProcess.WaitForExit();
+                })
+                {
+                    newProcess.Start();
+                    newProcess.WaitForExit();
+                }
                 LoggingController.TraceInformation($"Self Update: Installation process exited without any exceptions");
                 return true;
             }

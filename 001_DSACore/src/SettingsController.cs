@@ -340,7 +340,7 @@ namespace DSACore
         /// </summary>
         public static void ResolveSystemDownloadDirectory(ulong sessionId)
         {
-            StartServiceHelper($"{Common.RESOLVE_DOWNLOAD_DIRECTORY_COMMAND} {sessionId}");
+            StartServiceHelper($"{Common.RESOLVE_DOWNLOAD_DIRECTORY_COMMAND} {sessionId}").Dispose();
         }
 
         /// <summary>
@@ -393,8 +393,8 @@ namespace DSACore
                 WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                 foreach (FileSystemAccessRule rule in rules)
                 {
-                    if (currentUser.Groups != null && currentUser.Groups.Contains(rule.IdentityReference) &&
-                        rule.FileSystemRights == permission)
+                    if ((rule.IdentityReference.Equals(currentUser.User) || currentUser.Groups != null && currentUser.Groups.Contains(rule.IdentityReference)) &&
+                        (rule.FileSystemRights & permission) == permission)
                         return true;
                 }
             }

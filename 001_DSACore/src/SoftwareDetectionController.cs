@@ -92,7 +92,12 @@ namespace DSACore
                 // Walk through the device list
                 while (SetupDiEnumDeviceInfo(devinfo, DeviceIndex, ref DevInfo))
                 {
-                    SetupDiGetDeviceRegistryProperty(devinfo, ref DevInfo, SPDRP_HARDWAREID, ref dataType, buffer, bufferSize, ref requiredSize);
+                    if (!SetupDiGetDeviceRegistryProperty(devinfo, ref DevInfo, SPDRP_HARDWAREID, ref dataType, buffer, bufferSize, ref requiredSize))
+                    {
+                        LoggingController.TraceWarning($"Software Detection: Failed to read the hardware id of device {DeviceIndex}: {Marshal.GetLastWin32Error()}");
+                        DeviceIndex++;
+                        continue;
+                    }
                     string deviceHardwareId = Marshal.PtrToStringAuto(buffer);
 
                     List<string> strippedDeviceHardwareIds;
@@ -126,8 +131,8 @@ namespace DSACore
                                 DrvData.cbSize = Marshal.SizeOf(typeof(Driver.SP_DRVINFO_DATA));
                                 var idx = 0;
 
-                                SetupDiEnumDriverInfo(devinfo, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
-                                while (Marshal.GetLastWin32Error() != ERROR_NO_MORE_ITEMS)
+                                var found = SetupDiEnumDriverInfo(devinfo, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
+                                while (found)
                                 {
                                     var d = new DSACore.Models.Driver { DriverData = DrvData, DeviceHardwareId = deviceHardwareId };
                                     d.Description = d.DriverData.Description;
@@ -168,8 +173,16 @@ namespace DSACore
 
                                     //Call SetupDiEnumDriverInfo again with idx+1 to get the next driver in the list
                                     idx++;
-                                    SetupDiEnumDriverInfo(devinfo, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
+                                    found = SetupDiEnumDriverInfo(devinfo, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
                                 }
+                                if (Marshal.GetLastWin32Error() != ERROR_NO_MORE_ITEMS)
+                                {
+                                    LoggingController.TraceWarning($"Software Detection: Failed to list the drivers of {deviceHardwareId}: {Marshal.GetLastWin32Error()}");
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                LoggingController.TraceError($"Software Detection: Exception while reading the drivers of {deviceHardwareId}: {e}", false);
                             }
                             finally
                             {
@@ -248,25 +261,27 @@ namespace DSACore
 
             try
             {
-                var query = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_BIOS");
-
-                foreach (var envVar in query.Get())
+                using (var query = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_BIOS"))
+                using (var results = query.Get())
                 {
-                    if (envVar["BIOSVersion"] != null)
+                    foreach (var envVar in results)
                     {
-                        _bios.BiosVersions = (string[])envVar["BIOSVersion"];
+                        if (envVar["BIOSVersion"] != null)
+                        {
+                            _bios.BiosVersions = (string[])envVar["BIOSVersion"];
 
-                        if (_bios.BiosVersions.Length < 2)
+                            if (_bios.BiosVersions.Length < 2)
+                                break;
+
+                            _bios.Version = _bios.BiosVersions[1];
+                            var split = _bios.Version.Split('.');
+
+                            if (split.Length < 4)
+                                break;
+
+                            _bios.IntelVersion = split[2];
                             break;
-
-                        _bios.Version = _bios.BiosVersions[1];
-                        var split = _bios.Version.Split('.');
-
-                        if (split.Length < 4)
-                            break;
-
-                        _bios.IntelVersion = split[2];
-                        break;
+                        }
                     }
                 }
             }
@@ -363,6 +378,7 @@ namespace DSACore
                 }
                 else
                 {
+                    packageVersion = currentDownloadRecord.InstalledVersion;
                     LoggingController.TraceWarning($"Software Detection: Failed to get wireless driver version at {keyPath}");
                 }
             }

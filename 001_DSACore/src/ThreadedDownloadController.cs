@@ -69,6 +69,8 @@ namespace DSACore
                     DownloadState = DownloadState.Downloading;
                     WasQueued = false;
                 }
+
+                PauseDownloadEvent.Set();
             }
 
         }
@@ -143,7 +145,7 @@ namespace DSACore
 
                 using (var response = request.GetResponse())
                 {
-                    if (response.ContentType == "text/html")
+                    if (response.ContentType.StartsWith("text/html", StringComparison.OrdinalIgnoreCase))
                     {
                         LoggingController.TraceError($"The file {_parent.File_Name} that you are trying to download has either been moved, renamed or archived.", false);
                         throw new DriverUnavailable($"Failed to access URL: {_parent.File_Url}");
@@ -263,6 +265,12 @@ namespace DSACore
                 DownloadState = DownloadState.Unavailable;
 
                 SetStopEvent(e, DownloadStoppedEventArgs.DownloadStatus.Unavailable);
+            }
+            catch (Exception e)
+            {
+                DownloadState = DownloadState.Failed;
+
+                SetStopEvent(e, DownloadStoppedEventArgs.DownloadStatus.StoppedWithError);
             }
             #endregion
         }

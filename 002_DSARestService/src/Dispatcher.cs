@@ -17,7 +17,7 @@ namespace DSARestService
                     ? V1Dispatch(method) 
                     : new ApiResponse {
                         StatusCode = 404,
-                        Message = $"Dispatcher.Dispatch: API version ${method.Version} not supported" };
+                        Message = $"Dispatcher.Dispatch: API version {method.Version} not supported" };
             }
             catch (Exception ex)
             {
@@ -124,10 +124,9 @@ namespace DSARestService
                             ulong sessionId;
                             List<int> ids;
 
-                            data = JsonConvert.DeserializeObject(method.Parameters[ApiMethod.RequestBodyKey]);
-
                             try
                             {
+                                data = JsonConvert.DeserializeObject(method.Parameters[ApiMethod.RequestBodyKey]);
                                 sessionId = data.sessionId;
                                 ids = data.ids.ToObject<List<int>>();
                             }
@@ -510,10 +509,9 @@ namespace DSARestService
                         ulong sessionId;
                         List<int> ids;
 
-                        data = JsonConvert.DeserializeObject(method.Parameters[ApiMethod.RequestBodyKey]);
-
                         try
                         {
+                            data = JsonConvert.DeserializeObject(method.Parameters[ApiMethod.RequestBodyKey]);
                             sessionId = data.sessionId;
                             ids = data.ids.ToObject<List<int>>();
                         }
@@ -637,7 +635,7 @@ namespace DSARestService
                             {"apimethod", method.Method}
                         };
 
-                        foreach (var paramKey in method.Parameters.Keys)
+                        foreach (var paramKey in method.Parameters.Keys.Where(k => !metaData.ContainsKey(k)))
                         {
                             metaData.Add(paramKey, method.Parameters[paramKey]);
                         }

@@ -258,7 +258,7 @@ namespace DSARestService
             else
             { 
                 responseOrigin = request.Headers[requestOriginHeader];
-                if (!ValidOrigin(responseOrigin))
+                if (!responseOrigin.StartsWith(Uri.UriSchemeHttps + Uri.SchemeDelimiter, StringComparison.Ordinal) || !ValidOrigin(responseOrigin))
                 {
                     LoggingController.TraceError("{0}Invalid origin {1}".FormatWith(logPrefix, responseOrigin));
                     SendErrorResponse(context.Response, 403, logPrefix);
@@ -365,14 +365,14 @@ namespace DSARestService
         private static bool IsIe(string userAgent)
         {
             // https://msdn.microsoft.com/en-us/library/ms537503(v=vs.85).aspx
-            return Regex.IsMatch(userAgent, @"Trident/\d+\.\d+");
+            return userAgent != null && Regex.IsMatch(userAgent, @"Trident/\d+\.\d+");
         }
 
         private static bool IsDsaReferrer(Uri referrerUri)
         {
             try
             {
-                return ValidOrigin(referrerUri.Authority) &&
+                return referrerUri.Scheme == Uri.UriSchemeHttps && ValidOrigin(referrerUri.Authority) &&
                        Regex.IsMatch(referrerUri.AbsolutePath.ToUpperInvariant(),
                            @"^/CONTENT/WWW/../../SUPPORT/INTEL-DRIVER-SUPPORT-ASSISTANT\.HTML$");
             }

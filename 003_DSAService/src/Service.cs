@@ -179,59 +179,67 @@ namespace DSAService
         /// </summary>
         private void AutoScanPoll()
         {
-            AutoCheckScanFrequency frequency = SettingsController.AutoCheckScanFrequency;
-
-            if (frequency != AutoCheckScanFrequency.Never)
+            try
             {
-                DateTime nextScanTime = SettingsController.AutoCheckScanNextScan;
-                DateTime lastScan = SettingsController.AutoCheckScanLastScan;
+                AutoCheckScanFrequency frequency = SettingsController.AutoCheckScanFrequency;
 
-                if (nextScanTime == DateTime.MinValue)
+                if (frequency != AutoCheckScanFrequency.Never)
                 {
-                    // Schedule startup scan to happen now
-                    nextScanTime = AutoCheckScanController.CalculateNextScanTime(frequency);
-                    SettingsController.AutoCheckScanNextScan = nextScanTime;
+                    DateTime nextScanTime = SettingsController.AutoCheckScanNextScan;
+                    DateTime lastScan = SettingsController.AutoCheckScanLastScan;
 
-                    LoggingController.TraceInformation(String.Format("AutoScanPoll: " +
-                                                                     "First scan time set to {0}.",
-                        SettingsController.AutoCheckScanNextScan.ToLocalTime()));
-                }
-                else if (DateTime.UtcNow > nextScanTime)
-                {
-                    // Scan Now
-                    // Logging
-                    if (lastScan == DateTime.MinValue)
+                    if (nextScanTime == DateTime.MinValue)
                     {
-                        LoggingController.TraceInformation("AutoScanPoll: Starting first scan.");
-                    }
-                    else
-                    {
+                        // Schedule startup scan to happen now
+                        nextScanTime = AutoCheckScanController.CalculateNextScanTime(frequency);
+                        SettingsController.AutoCheckScanNextScan = nextScanTime;
+
                         LoggingController.TraceInformation(String.Format("AutoScanPoll: " +
-                                                                         "Starting scan. Last scan was at " +
-                                                                         "{0}, {1} ago.", lastScan.ToLocalTime(),
-                            DateTime.UtcNow - lastScan));
+                                                                         "First scan time set to {0}.",
+                            SettingsController.AutoCheckScanNextScan.ToLocalTime()));
                     }
+                    else if (DateTime.UtcNow > nextScanTime)
+                    {
+                        // Scan Now
+                        // Logging
+                        if (lastScan == DateTime.MinValue)
+                        {
+                            LoggingController.TraceInformation("AutoScanPoll: Starting first scan.");
+                        }
+                        else
+                        {
+                            LoggingController.TraceInformation(String.Format("AutoScanPoll: " +
+                                                                             "Starting scan. Last scan was at " +
+                                                                             "{0}, {1} ago.", lastScan.ToLocalTime(),
+                                DateTime.UtcNow - lastScan));
+                        }
 
-                    // Execute Scan
-                    DetectionFlowController detectionFlow = new DetectionFlowController();
-                    detectionFlow.AutoDetectDrivers(additionalScan: false,
-                        language: default(UserLanguage));
+                        // Execute Scan
+                        DetectionFlowController detectionFlow = new DetectionFlowController();
+                        detectionFlow.AutoDetectDrivers(additionalScan: false,
+                            language: default(UserLanguage));
 
-                    LoggingController.TraceInformation(String.Format(
-                        "AutoCheckPoll: Found {0} updates.",
-                        SettingsController.NumberUpdatesAvailable));
+                        LoggingController.TraceInformation(String.Format(
+                            "AutoCheckPoll: Found {0} updates.",
+                            SettingsController.NumberUpdatesAvailable));
 
-                    // Update Scan Date
-                    nextScanTime =
-                        AutoCheckScanController.CalculateNextScanTime(frequency);
-                    SettingsController.AutoCheckScanNextScan = nextScanTime;
-                    LoggingController.TraceInformation(
-                        $"AutoScanPoll: Next scan at {SettingsController.AutoCheckScanNextScan.ToLocalTime()}");
+                        // Update Scan Date
+                        nextScanTime =
+                            AutoCheckScanController.CalculateNextScanTime(frequency);
+                        SettingsController.AutoCheckScanNextScan = nextScanTime;
+                        LoggingController.TraceInformation(
+                            $"AutoScanPoll: Next scan at {SettingsController.AutoCheckScanNextScan.ToLocalTime()}");
+                    }
                 }
-            }
 
-            // any polling should happen here
-            SessionsContainer.PurgeSessions();
+                // any polling should happen here
+                SessionsContainer.PurgeSessions();
+            }
+            catch (Exception e)
+            {
+                // Logged here, so that the next poll is still scheduled below
+                LoggingController.TraceError($"AutoScanPoll: Exception {e}", false);
+            }
 
             // Wait to poll agian
             Task.Run(async () =>

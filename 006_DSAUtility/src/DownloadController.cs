@@ -37,7 +37,7 @@ namespace DSAUtility
             AddUserAgentToHttpWebRequest(httpWebRequest);
             using (var response = httpWebRequest.GetResponse())
             {
-                if (!response.ResponseUri.Host.ToLower().Contains("intel.com"))
+                if (!response.ResponseUri.Host.ToLower().EndsWith(".intel.com"))
                     throw new Exception("Incorrect domain");
                 using (var stream = response.GetResponseStream())
                 {

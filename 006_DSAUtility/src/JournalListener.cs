@@ -155,7 +155,7 @@ namespace DSAUtility
             try
             {
                 var xPath = AddValuetoXpath("", ROOT_NODE_NAME);
-                var xPaths = path.Split(DELIMITER);
+                var xPaths = path.Split(new[] { DELIMITER }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var tag in xPaths)
                 {
                     xPath = AddValuetoXpath(xPath, tag);
@@ -188,7 +188,8 @@ namespace DSAUtility
                     {
                         try
                         {
-                            if (!XmlConvert.IsXmlChar(c))
+                            // A supplementary character is a pair of surrogates, which VerifyXmlChars checks together
+                            if (!XmlConvert.IsXmlChar(c) && !char.IsSurrogate(c))
                                 return false;
                         }
                         catch

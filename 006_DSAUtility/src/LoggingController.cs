@@ -158,6 +158,10 @@ namespace DSAUtility
         private static void InitializeTraceListener(string logFile)
         {
             var textListener = new TextWriterTraceListener(logFile);
+            foreach (TraceListener listener in Trace.Listeners)
+            {
+                listener.Dispose();
+            }
             Trace.Listeners.Clear();
             Trace.Listeners.Add(textListener);
             Trace.AutoFlush = true;

@@ -89,17 +89,19 @@ namespace Intel.DSADownloadCenter
             error = null;
             try
             {
-                var webClient = new WebClient
+                using (var webClient = new WebClient
                 {
                     Headers = {{"User-Agent", userAgent}},
                     Credentials = credentials ?? CredentialCache.DefaultNetworkCredentials
-                };
-                var stream = webClient.OpenRead(uri);
-                if (stream != null)
+                })
+                using (var stream = webClient.OpenRead(uri))
                 {
-                    var doc = new XmlDocument();
-                    doc.Load(stream);
-                    return doc;
+                    if (stream != null)
+                    {
+                        var doc = new XmlDocument();
+                        doc.Load(stream);
+                        return doc;
+                    }
                 }
             }
             catch (Exception e)

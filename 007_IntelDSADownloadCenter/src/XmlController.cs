@@ -67,7 +67,8 @@ namespace Intel.DSADownloadCenter
             {
                 try
                 {
-                    value = DateTime.Parse(xmlNode.InnerText);
+                    // Read as DateTimeValueAsXmlNode writes it, whatever the thread's culture
+                    value = DateTime.Parse(xmlNode.InnerText, new CultureInfo("en-US"));
                     return true;
                 }
                 catch { }

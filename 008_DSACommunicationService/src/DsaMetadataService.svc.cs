@@ -92,9 +92,9 @@ namespace DSACommunicationService
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // ignored
+                throw new FaultException($"{setting} was not saved: {e.Message}");
             }
         }
 
@@ -105,9 +105,9 @@ namespace DSACommunicationService
                 if (setting == "ConcurrentDownloads")
                     SettingsController.ConcurrentDownloads = value;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // ignored
+                throw new FaultException($"{setting} was not saved: {e.Message}");
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using DSACore;
 using DSACore.Models;
@@ -48,6 +49,33 @@ namespace DSA.Tests
             }
             var record = new DownloadRecord("<Driver><File_Url>https://downloadmirror.intel.com/1/a.exe</File_Url><Installer_Result_Key>SOFTWARE\\Intel\\Network_Services\\NCS2</Installer_Result_Key></Driver>");
             Assert.Equal("23.5.2", detection.GetProsetPackageVersion(record));
+        }
+
+        [Fact]
+        public void ADeviceThatCantBeReadIsLeftOut()
+        {
+            // A device whose INF file is missing and one whose hardware ids overflow the 512-byte buffer, before a readable one
+            var directory = Path.Combine(StandIns.Run, "tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            var deviceList = Environment.GetEnvironmentVariable("DSA_DEVICE_LIST");
+            File.Copy(Path.Combine(Path.GetDirectoryName(deviceList), "inf", "e1d68x64.inf"), Path.Combine(directory, "e1d68x64.inf"));
+            var longIds = @"PCI\VEN_8086&DEV_1111" + string.Concat(Enumerable.Repeat(@";PCI\VEN_8086&DEV_1111&SUBSYS_00000000", 13));
+            File.WriteAllLines(Path.Combine(directory, "devices.txt"), new[]
+            {
+                "PCI\\VEN_8086&DEV_2222\t0\tNo INF\tIntel\t1.0.0.0\t2019-01-01\tmissing.inf",
+                longIds + "\t0\tLong ids\tIntel\t1.0.0.0\t2019-01-01\te1d68x64.inf",
+                "PCI\\VEN_8086&DEV_15BC\t0\tLAN\tIntel\t12.18.9.7\t2019-03-20\te1d68x64.inf"
+            });
+            Environment.SetEnvironmentVariable("DSA_DEVICE_LIST", Path.Combine(directory, "devices.txt"));
+            try
+            {
+                var drivers = new SoftwareDetectionController().GetDrivers();
+                Assert.Equal(new[] { "LAN" }, drivers.Select(d => d.Description));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DSA_DEVICE_LIST", deviceList);
+            }
         }
 
         [Fact]

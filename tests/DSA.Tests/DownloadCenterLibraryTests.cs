@@ -104,7 +104,11 @@ namespace DSA.Tests
             doc.Load(SampleManifest().ToMemoryStream());
 
             var messages = new List<string>();
+            // Read back on a thread whose culture puts the day first
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
             var read = controller.ReadDSAManifestFromXml(doc.DocumentElement.FirstChild, messages);
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
 
             Assert.Empty(messages);
             var expected = SampleManifest();

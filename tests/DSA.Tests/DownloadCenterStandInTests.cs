@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using Intel.DSADownloadCenter;
 using Xunit;
 using CoreDownloadCenter = DSACore.DownloadCenterController;
@@ -47,6 +49,27 @@ namespace DSA.Tests
             Assert.Equal(new Version(19, 9, 0, 0), latest.VersionNumber);
             Assert.Equal("https://downloadmirror.intel.com/dsa/Intel-Driver-and-Support-Assistant-Installer.exe", latest.DownloadUrl);
             Assert.True(CoreDownloadCenter.IsApiAvailable());
+        }
+
+        [Fact]
+        public void TheOperatingSystemsAreReadAgainAfterAFailedDownload()
+        {
+            foreach (var cache in new[] { "_osById", "_osList" })
+            {
+                typeof(CoreDownloadCenter).GetField(cache, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+            var proxy = WebRequest.DefaultWebProxy;
+            // Nothing listens there: the Download Center is out of reach
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9", true);
+            try
+            {
+                Assert.Throws<WebException>(() => CoreDownloadCenter.GetOsDetails());
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
+            Assert.True(CoreDownloadCenter.GetOsDetails()[88002].Is64Bit);
         }
 
         [Fact]

@@ -52,6 +52,7 @@ namespace DSA.Tests
             Assert.Equal(DownloadStoppedEventArgs.DownloadStatus.StoppedWithError, Download(Mirror + "28100/PROWinx64.zip", 1).StoppedState);
             Assert.Equal(DownloadStoppedEventArgs.DownloadStatus.Unavailable, Download(Mirror + "28000/moved.exe").StoppedState);
             Assert.Equal(DownloadStoppedEventArgs.DownloadStatus.StoppedWithError, Download("https://downloads.example.org/28000/a.exe").StoppedState);
+            Assert.Equal(DownloadStoppedEventArgs.DownloadStatus.StoppedWithError, Download("ftp://downloadmirror.intel.com/28000/a.exe").StoppedState);
         }
 
         [Fact]

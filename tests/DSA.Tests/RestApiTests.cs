@@ -33,6 +33,7 @@ namespace DSA.Tests
 
             Assert.Equal(403, StandIns.Rest("GET", "1/ping?id=1", origin: "https://www.example.org").Status);
             Assert.Equal(403, StandIns.Rest("GET", "1/ping?id=1", origin: null).Status);
+            Assert.Equal(403, StandIns.Rest("GET", "1/ping?id=1", origin: "http://www.intel.com").Status);
             Assert.Equal(404, StandIns.Rest("GET", "2/ping?id=1").Status);
             Assert.Equal(405, StandIns.Rest("DELETE", "1/ping?id=1").Status);
             Assert.Equal(405, StandIns.Rest("GET", "1/download").Status);

@@ -2,6 +2,7 @@ extern alias helper;
 using System;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using AutoCheckScanFrequency = helper::DSACore.AutoCheckScanFrequency;
@@ -23,13 +24,13 @@ namespace DSA.Tests
                 Assert.Equal(Path.GetDirectoryName(StandIns.ServiceLogPath), logDirectory);
                 Assert.Equal(StandIns.Downloads, client.GetStringSetting("DownloadDirectory"));
                 Assert.Null(client.GetStringSetting("Other"));
-                // SettingsController's ACL check, which Mono can't answer, refuses the change: the old value stays
-                client.SetStringSetting("LogDirectory", StandIns.Run);
+                // SettingsController's ACL check, which Mono can't answer, refuses the change: the caller is told and the old value stays
+                Assert.Throws<FaultException>(() => client.SetStringSetting("LogDirectory", StandIns.Run));
                 Assert.Equal(logDirectory, client.GetStringSetting("LogDirectory"));
 
                 client.SetIntSetting("ConcurrentDownloads", 2);
                 Assert.Equal(2, client.GetIntSetting("ConcurrentDownloads"));
-                client.SetIntSetting("ConcurrentDownloads", 9);
+                Assert.Throws<FaultException>(() => client.SetIntSetting("ConcurrentDownloads", 9));
                 Assert.Equal(2, client.GetIntSetting("ConcurrentDownloads"));
                 client.SetIntSetting("ConcurrentDownloads", 3);
                 Assert.Null(client.GetIntSetting("Other"));

@@ -97,7 +97,7 @@ namespace DSACore.Models
 
         public string HardwareSignature { get; set; }
 
-        public RebootFlag InstallRebootFlag => (RebootFlag) Enum.Parse(typeof (RebootFlag), Installer_Reboot_Flag, true);
+        public RebootFlag InstallRebootFlag => (RebootFlag) Enum.Parse(typeof (RebootFlag), Installer_Reboot_Flag ?? nameof(RebootFlag.None), true);
 
         /// <summary>
         /// Return version information regardless of 'installed' status.
@@ -214,7 +214,7 @@ namespace DSACore.Models
                     File_Name = driverInfo["File_Name"].InnerText;
                     DetectionInfo.AvailablePackageName = File_Name;
                 }
-                if (driverInfo["File_Size"] != null) ExpectedFileSize = Convert.ToInt32(driverInfo["File_Size"].InnerText);
+                if (driverInfo["File_Size"] != null) ExpectedFileSize = Convert.ToInt64(driverInfo["File_Size"].InnerText);
                 if (driverInfo["Installer_Result_Key"] != null) Installer_Result_Key = driverInfo["Installer_Result_Key"].InnerText;
                 if (driverInfo["Installer_Version_Key"] != null)
                 {

@@ -71,7 +71,7 @@ namespace DSAServiceHelper
                 installDirectory = Path.GetDirectoryName(installFilePath);
             }
 
-            var process = new Process()
+            using (var process = new Process()
             {
                 StartInfo =
                 {
@@ -83,11 +83,12 @@ namespace DSAServiceHelper
                     WorkingDirectory = installDirectory,
                     Arguments = installDetail.CommandParameters,
                 },
-            };
-
-            process.Start();
-            ConditionalLoggingController.TraceInformation($"Started {installFilePath} in {installDirectory}. Process id is {process.Id}");
-            return process.Id;
+            })
+            {
+                process.Start();
+                ConditionalLoggingController.TraceInformation($"Started {installFilePath} in {installDirectory}. Process id is {process.Id}");
+                return process.Id;
+            }
         }
 
         private static string GetExeFromZip(string installFilePath, string installFileName)

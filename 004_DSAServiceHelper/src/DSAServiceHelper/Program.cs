@@ -186,6 +186,12 @@ namespace DSAServiceHelper
                     break;
             }
 
+            // Linux keeps only the low 8 bits of an exit code: a process id must not read as the error exit code there
+            if (Environment.OSVersion.Platform == PlatformID.Unix && exitCode != ERROR_EXIT_CODE && (exitCode & 0xFF) == (ERROR_EXIT_CODE & 0xFF))
+            {
+                exitCode = 0;
+            }
+
             ConditionalLoggingController.TraceInformation($"Exiting with exit code {exitCode}");
             return exitCode;
         }

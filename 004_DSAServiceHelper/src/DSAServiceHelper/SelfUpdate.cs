@@ -91,6 +91,10 @@ namespace DSAServiceHelper
                     ConditionalLoggingController.TraceError($"SelfUpdate: Failed to stop service");
                     return false;
                 }
+                finally
+                {
+                    service.Dispose();
+                }
 
                 ConditionalLoggingController.TraceInformation("SelfUpdate: Service stopped");
             }
@@ -144,31 +148,33 @@ namespace DSAServiceHelper
         /// <returns>A value indicating success</returns>
         internal static bool StartService()
         {
-            var service = new ServiceController("DSAService");
-            if (service.Status != ServiceControllerStatus.Running)
+            using (var service = new ServiceController("DSAService"))
             {
-                try
+                if (service.Status != ServiceControllerStatus.Running)
                 {
-                    if (service.Status == ServiceControllerStatus.Stopped)
+                    try
                     {
-                        service.Start();
-                        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(SERVICE_STATE_CHANGE_WAIT_TIME));
+                        if (service.Status == ServiceControllerStatus.Stopped)
+                        {
+                            service.Start();
+                            service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(SERVICE_STATE_CHANGE_WAIT_TIME));
+                        }
+                        else if (service.Status == ServiceControllerStatus.Paused)
+                        {
+                            service.Continue();
+                            service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(SERVICE_STATE_CHANGE_WAIT_TIME));
+                        }
                     }
-                    else if (service.Status == ServiceControllerStatus.Paused)
+                    catch (System.ServiceProcess.TimeoutException)
                     {
-                        service.Continue();
-                        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(SERVICE_STATE_CHANGE_WAIT_TIME));
+                        ConditionalLoggingController.TraceError($"SelfUpdate: Failed to start service");
+                        return false;
                     }
                 }
-                catch (System.ServiceProcess.TimeoutException)
+                else
                 {
-                    ConditionalLoggingController.TraceError($"SelfUpdate: Failed to start service");
-                    return false;
+                    ConditionalLoggingController.TraceInformation($"SelfUpdate: service already started");
                 }
-            }
-            else
-            {
-                ConditionalLoggingController.TraceInformation($"SelfUpdate: service already started");
             }
 
             return true;
@@ -177,6 +183,12 @@ namespace DSAServiceHelper
         private static bool DownloadLatestDsa(DsaVersionDetails versionDetails, string downloadDirectory)
         {
             var downloadUrl = versionDetails.DownloadUrl;
+            if (!SecurityController.VerifyDownloadUrl(downloadUrl))
+            {
+                ConditionalLoggingController.TraceError($"SelfUpdate: {downloadUrl} is not on Intel's download mirror");
+                return false;
+            }
+
             try
             {
                 if (!Directory.Exists(downloadDirectory))
@@ -203,16 +215,18 @@ namespace DSAServiceHelper
             try
             {
                 ConditionalLoggingController.TraceInformation($"SelfUpdate: Starting installation process for version {versionDetails.VersionNumber}");
-                var installProcess = new System.Diagnostics.Process();
-                installProcess.StartInfo.Arguments = "/norestart /s /v /qn /min ";
-                installProcess.StartInfo.CreateNoWindow = true;
-                installProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                installProcess.StartInfo.FileName = installerPath;
-                installProcess.StartInfo.UseShellExecute = false;
-                installProcess.StartInfo.Verb = "runas";
-                installProcess.Start();
-                installProcess.WaitForExit();
-                ConditionalLoggingController.TraceInformation($"SelfUpdate: Installation process exited without any exceptions with exit code {installProcess.ExitCode}");
+                using (var installProcess = new System.Diagnostics.Process())
+                {
+                    installProcess.StartInfo.Arguments = "/norestart /s /v /qn /min ";
+                    installProcess.StartInfo.CreateNoWindow = true;
+                    installProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    installProcess.StartInfo.FileName = installerPath;
+                    installProcess.StartInfo.UseShellExecute = false;
+                    installProcess.StartInfo.Verb = "runas";
+                    installProcess.Start();
+                    installProcess.WaitForExit();
+                    ConditionalLoggingController.TraceInformation($"SelfUpdate: Installation process exited without any exceptions with exit code {installProcess.ExitCode}");
+                }
                 return true;
             }
             catch (Exception ex)

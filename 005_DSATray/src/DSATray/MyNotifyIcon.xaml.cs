@@ -77,6 +77,16 @@ namespace DSATray
         private bool _pollingFailedEndpointMissing = false;
 
         /// <summary>
+        /// When the user was last notified (UTC ticks); the application settings can't be written
+        /// </summary>
+        private long _lastNotifiedTicks = DateTime.MinValue.Ticks;
+
+        /// <summary>
+        /// The UI culture of the system, which the SystemDefault language setting follows
+        /// </summary>
+        private readonly CultureInfo _systemUICulture = CultureInfo.CurrentUICulture;
+
+        /// <summary>
         /// Text for a 'text' tag in the toast notification
         /// </summary>
         private const string TOAST_TEXT_TAG_NAME = "text";
@@ -102,6 +112,7 @@ namespace DSATray
             {
                 // There's already an instance of DSATray.  No need to continue
                 Current.Shutdown();
+                return;
             }
 
             Dispatcher.UnhandledException += this.Dispatcher_UnhandledException;
@@ -231,6 +242,11 @@ namespace DSATray
                     LocalizeDictionary.Instance.Culture = CultureInfo.GetCultureInfo(client.GetCultureFromLanguageSetting(lang, CultureInfo.CurrentUICulture.Name));
                     Thread.CurrentThread.CurrentUICulture = LocalizeDictionary.Instance.Culture;
                 }
+                else
+                {
+                    Thread.CurrentThread.CurrentUICulture = this._systemUICulture;
+                    LocalizeDictionary.Instance.Culture = CultureInfo.GetCultureInfo(client.GetCultureFromLanguageSetting(lang, CultureInfo.CurrentUICulture.Name));
+                }
 
                 this._languageSetting = client.GetCultureFromLanguageSetting(lang, CultureInfo.CurrentUICulture.Name);
             }
@@ -303,9 +319,9 @@ namespace DSATray
             }
             catch (Exception ex)
             {
-                if (!this._pollingFailedEndpointMissing && ex is EndpointNotFoundException)
+                if (!this._pollingFailedEndpointMissing || !(ex is EndpointNotFoundException))
                 {
-                    this._pollingFailedEndpointMissing = true;
+                    this._pollingFailedEndpointMissing = ex is EndpointNotFoundException;
                     LoggingController.TraceError($"Failed to get last scan details: {ex}");
                 }
 
@@ -329,6 +345,7 @@ namespace DSATray
             {
                 lastNotifiedTicks = DateTime.MinValue.Ticks;
             }
+            lastNotifiedTicks = Math.Max(lastNotifiedTicks, this._lastNotifiedTicks);
 
             // The LastNotifiedTicks check is just in case DSATray exited without notifying the user
             // This would usually happen if the user was not logged in when the scan was complete.
@@ -336,7 +353,7 @@ namespace DSATray
             if (!lastCheckDetails.UserInitiatedScan && lastCheckDetails.Ticks > lastNotifiedTicks && lastCheckDetails.AvailableUpdates > 0)
             {
                this.NotifyUser(lastCheckDetails.AvailableUpdates);
-               ConfigurationManager.AppSettings[LAST_NOTIFIED_TICKS_SETTING] = DateTime.UtcNow.Ticks.ToString();
+               this._lastNotifiedTicks = DateTime.UtcNow.Ticks;
             }
 
             Task.Run(async () =>
