@@ -65,7 +65,7 @@ namespace DSA.Tests
             var install = Run($"install {session} 28000");
             Assert.NotEqual(Error, install.ExitCode);
             Assert.Contains("Install: Valid file for install for 28000", install.Log);
-            Assert.True(StandIns.WaitFor(() => File.ReadAllLines(Path.Combine(directory, "installer.log")).Length == installs + 1));
+            Assert.True(StandIns.WaitFor(() => File.Exists(Path.Combine(directory, "installer.log")) && File.ReadAllLines(Path.Combine(directory, "installer.log")).Length == installs + 1));
             Assert.EndsWith("gfx_win_100.7000.exe -s -overwrite", File.ReadAllLines(Path.Combine(directory, "installer.log")).Last());
 
             var content = File.ReadAllBytes(file);

@@ -81,8 +81,10 @@ namespace DSA.Tests
             Assert.Equal(200, StandIns.Rest("POST", "1/install", $"{{\"sessionId\":{session},\"ids\":[28000,28100]}}").Status);
             Assert.True(StandIns.WaitFor(() => Get($"1/install/progress?sessionid={session}")["Installs"].Count() == 2));
             Assert.All(Get($"1/install/progress?sessionid={session}")["Installs"], i => Assert.Equal(13, (int)i["Status"]));
-            Assert.Contains("gfx_win_100.7000.exe -s -overwrite", File.ReadAllText(Path.Combine(directory, "installer.log")));
-            Assert.Contains("setup.exe /s", File.ReadAllText(Path.Combine(directory, "extractPROWinx64.zip", "installer.log")));
+            // The helper has started the installers, which write their logs by themselves
+            bool Installed(string log, string line) => File.Exists(log) && File.ReadAllText(log).Contains(line);
+            Assert.True(StandIns.WaitFor(() => Installed(Path.Combine(directory, "installer.log"), "gfx_win_100.7000.exe -s -overwrite")));
+            Assert.True(StandIns.WaitFor(() => Installed(Path.Combine(directory, "extractPROWinx64.zip", "installer.log"), "setup.exe /s")));
             Assert.Equal(200, StandIns.Rest("PATCH", "1/install/cancel", $"{{\"sessionId\":{session},\"id\":-1}}").Status);
             Assert.Equal(400, StandIns.Rest("PATCH", "1/install/cancel", $"{{\"sessionId\":{session},\"id\":5}}").Status);
         }
