@@ -175,10 +175,6 @@ namespace DSACore
                                     idx++;
                                     found = SetupDiEnumDriverInfo(devinfo, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
                                 }
-                                if (Marshal.GetLastWin32Error() != ERROR_NO_MORE_ITEMS)
-                                {
-                                    LoggingController.TraceWarning($"Software Detection: Failed to list the drivers of {deviceHardwareId}: {Marshal.GetLastWin32Error()}");
-                                }
                             }
                             catch (Exception e)
                             {
