@@ -33,7 +33,7 @@ PY
 }
 
 setting() {
-    sed -n "s/.*key=\"$1\" value=\"\([^\"]*\)\".*/\1/p" "$ROOT/003_DSAService/app.config"
+    sed -n "s/.*key=\"$1\" value=\"\([^\"]*\)\".*/\1/p" "$ROOT/DSAService/app.config"
 }
 
 # The authority of the Download Center stand-in and its certificate for Intel's hosts
@@ -60,7 +60,7 @@ install_machine() {
     password="$(rest_certificate_password)"
     for port in $(seq "$(setting RestListenerPortRangeStart)" "$(setting RestListenerPortRangeEnd)"); do
         httpcfg -del -port "$port" >/dev/null 2>&1 || true
-        httpcfg -add -port "$port" -p12 "$ROOT/002_DSARestService/src/Resources/data.pfx" -pwd "$password" >/dev/null
+        httpcfg -add -port "$port" -p12 "$ROOT/DSARestService/src/Resources/data.pfx" -pwd "$password" >/dev/null
     done
     mkdir -p /usr/share/.mono/certs/TrustedPeople
     # The board of this machine, where Windows keeps it (Mono emulates the registry in MONO_REGISTRY_PATH)
@@ -76,7 +76,7 @@ start() {
     install_machine
 
     rm -rf "$SERVICE_DIR"
-    cp -r "$ROOT/003_DSAService/bin/Debug/net48" "$SERVICE_DIR"
+    cp -r "$ROOT/DSAService/bin/Debug/net48" "$SERVICE_DIR"
     make -s -C "$ROOT/stubs/native" OUT="$SERVICE_DIR"
 
     python3 "$ROOT/stubs/DownloadCenter/downloadcenter.py" --port "$DC_PORT" \
@@ -88,7 +88,7 @@ start() {
 }
 
 start_service() {
-    cp "$ROOT/003_DSAService/app.config" "$SERVICE_DIR/DSAService.exe.config"
+    cp "$ROOT/DSAService/app.config" "$SERVICE_DIR/DSAService.exe.config"
     rm -f "$DSA_LOG"
     (cd "$SERVICE_DIR" && TMPDIR="$RUN/tmp" http_proxy="$DSA_PROXY" \
         mono-service -l:"$RUN/service.pid" -d:"$SERVICE_DIR" -m:DSAService DSAService.exe)
