@@ -260,11 +260,11 @@ namespace DSACore
                 using (var query = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_BIOS"))
                 using (var results = query.Get())
                 {
-                    foreach (var envVar in results)
+                    foreach (var biosObject in results)
                     {
-                        if (envVar["BIOSVersion"] != null)
+                        if (biosObject["BIOSVersion"] != null)
                         {
-                            _bios.BiosVersions = (string[])envVar["BIOSVersion"];
+                            _bios.BiosVersions = (string[])biosObject["BIOSVersion"];
 
                             if (_bios.BiosVersions.Length < 2)
                                 break;
@@ -363,11 +363,11 @@ namespace DSACore
                     // make the comparison with the version from the download center.
                     if (packageVersion.Split('.').Length > 3)
                     {
-                        var spaces = packageVersion.IndexOf('.');
-                        spaces = packageVersion.IndexOf('.', spaces + 1);
-                        spaces = packageVersion.IndexOf('.', spaces + 1);
+                        var dotIndex = packageVersion.IndexOf('.');
+                        dotIndex = packageVersion.IndexOf('.', dotIndex + 1);
+                        dotIndex = packageVersion.IndexOf('.', dotIndex + 1);
 
-                        packageVersion = packageVersion.Substring(0, spaces);
+                        packageVersion = packageVersion.Substring(0, dotIndex);
                     }
 
                     LoggingController.TraceInformation($"Sofware Detection: Wireless driver version from {keyPath} is {packageVersion}");
@@ -389,29 +389,29 @@ namespace DSACore
         public string GetIntelHardwareSignature(string deviceSignature, out List<string> matches)
         {
             // Device ID (also called HardwareID) formatted, for example, as VEN_8086&DEV_1502.
-                var match1 = Regex.Match(deviceSignature, "VEN_[0-9a-zA-Z]+&DEV_[0-9a-zA-Z]+");
-                var match2 = Regex.Match(deviceSignature, "VID_[0-9a-zA-Z]+&PID_[0-9a-zA-Z]+");
-                var match3 = Regex.Match(deviceSignature, "NTN[0-9a-zA-Z]+");
+                var pciMatch = Regex.Match(deviceSignature, "VEN_[0-9a-zA-Z]+&DEV_[0-9a-zA-Z]+");
+                var usbMatch = Regex.Match(deviceSignature, "VID_[0-9a-zA-Z]+&PID_[0-9a-zA-Z]+");
+                var ntnMatch = Regex.Match(deviceSignature, "NTN[0-9a-zA-Z]+");
 
             matches = new List<string>();
 
-            if (!match1.Success && !match2.Success && !match3.Success)
+            if (!pciMatch.Success && !usbMatch.Success && !ntnMatch.Success)
             {
                 return deviceSignature;
             }
 
-            if (match1.Success)
+            if (pciMatch.Success)
             {
-                    matches.Add(match1.Value);
+                    matches.Add(pciMatch.Value);
             }
-            if (match2.Success)
+            if (usbMatch.Success)
             {
-                    matches.Add(match2.Value);
-                    return match2.Value;
+                    matches.Add(usbMatch.Value);
+                    return usbMatch.Value;
             }
-                if (match3.Success)
+                if (ntnMatch.Success)
                 {
-                    matches.Add(match3.Value);
+                    matches.Add(ntnMatch.Value);
                 }
 
             return matches.First();
@@ -425,14 +425,14 @@ namespace DSACore
         /// </summary>
         private static bool IsDriver4Id(Driver driver)
         {
-            var f = new StreamReader(driver.InfFile);
+            var infReader = new StreamReader(driver.InfFile);
 
             try
             {
-                string infData = f.ReadToEnd();
-                var builder = new Regex(@"^.*" + Regex.Escape(driver.IntelDeviceHardwareId) + @".*$",
+                string infData = infReader.ReadToEnd();
+                var hardwareIdLine = new Regex(@"^.*" + Regex.Escape(driver.IntelDeviceHardwareId) + @".*$",
                                         RegexOptions.Multiline);
-                var matches = builder.Matches(infData);
+                var matches = hardwareIdLine.Matches(infData);
                 int numMatches = matches.Count;
 
                 LoggingController.TraceInformation(
@@ -457,7 +457,7 @@ namespace DSACore
             }
             finally
             {
-                f.Close();
+                infReader.Close();
             }
         }
 

@@ -58,13 +58,13 @@ namespace DSARestService
                     return;
                 }
 
-                string s;
+                string body;
                 using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
                 {
-                    s = reader.ReadToEnd();
+                    body = reader.ReadToEnd();
                 }
                 request.InputStream.Close();
-                Parameters.Add(RequestBodyKey, s);
+                Parameters.Add(RequestBodyKey, body);
             }
             catch (Exception e)
             {

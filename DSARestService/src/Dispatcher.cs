@@ -523,8 +523,8 @@ namespace DSARestService
                             return resp;
                         }
 
-                        var download = new Install();
-                        resp.Response = download.Start(sessionId, ids);
+                        var install = new Install();
+                        resp.Response = install.Start(sessionId, ids);
                         resp.StatusCode = 200;
                     } catch (Exception ex) {
                         resp.StatusCode = 500;
@@ -608,8 +608,8 @@ namespace DSARestService
 
                     try
                     {
-                        var download = new Install();
-                        resp.Response = download.Cancel(sessionIdCancelInstall, idCancelInstall);
+                        var install = new Install();
+                        resp.Response = install.Cancel(sessionIdCancelInstall, idCancelInstall);
                         resp.StatusCode = 200;
                     }
                     catch (ArgumentException ex)

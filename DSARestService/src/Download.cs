@@ -148,23 +148,23 @@ namespace DSARestService
                 var session = SessionsContainer.Sessions[sessionId];
 
                 var downloadsList = new List<ClientModels.DownloadStatus>();
-                var dprbri = session.SessionData.DownloadFlowController.DownloadProgressByRecordId;
+                var downloadProgressByRecordId = session.SessionData.DownloadFlowController.DownloadProgressByRecordId;
 
-                if (dprbri != null)
+                if (downloadProgressByRecordId != null)
                 {
-                    foreach (var id in dprbri.Keys)
+                    foreach (var id in downloadProgressByRecordId.Keys)
                     {
-                        ClientModels.DownloadStatus ds = new ClientModels.DownloadStatus()
+                        ClientModels.DownloadStatus downloadStatus = new ClientModels.DownloadStatus()
                         {
                             Id = id,
                         };
 
-                        var modelsDownloadStatus = dprbri[id];
-                        ds.Size = modelsDownloadStatus.Size;
-                        ds.BytesDownloaded = modelsDownloadStatus.BytesDownloaded;
-                        ds.Status = (int)modelsDownloadStatus.Status;
+                        var modelsDownloadStatus = downloadProgressByRecordId[id];
+                        downloadStatus.Size = modelsDownloadStatus.Size;
+                        downloadStatus.BytesDownloaded = modelsDownloadStatus.BytesDownloaded;
+                        downloadStatus.Status = (int)modelsDownloadStatus.Status;
 
-                        downloadsList.Add(ds);
+                        downloadsList.Add(downloadStatus);
                     }
                 }
 

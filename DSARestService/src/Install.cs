@@ -104,21 +104,21 @@ namespace DSARestService
                 var session = SessionsContainer.Sessions[sessionId];
 
                 var installsList = new List<InstallStatus>();
-                var iprbri = session.SessionData.InstallFlowController.InstallProgressById;
+                var installProgressById = session.SessionData.InstallFlowController.InstallProgressById;
 
-                if (iprbri != null)
+                if (installProgressById != null)
                 {
-                    foreach (var id in iprbri.Keys)
+                    foreach (var id in installProgressById.Keys)
                     {
-                        InstallStatus ds = new InstallStatus()
+                        InstallStatus installStatus = new InstallStatus()
                         {
                             Id = id,
                         };
 
-                        var modelsInstallStatus = iprbri[id];
-                        ds.Status = (int)modelsInstallStatus.Status;
+                        var modelsInstallStatus = installProgressById[id];
+                        installStatus.Status = (int)modelsInstallStatus.Status;
 
-                        installsList.Add(ds);
+                        installsList.Add(installStatus);
                     }
                 }
 

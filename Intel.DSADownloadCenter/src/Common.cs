@@ -11,7 +11,7 @@ namespace Intel.DSADownloadCenter
             DownloadCenterTypes.Environment environment, string language, string path, string userAgent,
             out string error, NetworkCredential credentials = null)
         {
-            var uri = ConstuctDownloadCenterUri(host, environment, language, path);
+            var uri = ConstructDownloadCenterUri(host, environment, language, path);
             return GetXmlDocumentFromDownloadCenterHelper(uri, userAgent, credentials,out error);
         }
 
@@ -22,7 +22,7 @@ namespace Intel.DSADownloadCenter
             return GetXmlDocumentFromDownloadCenterHelper(uri, userAgent, credentials, out error);
         }
 
-        private static Uri ConstuctDownloadCenterUri(DownloadCenterTypes.Host host,
+        private static Uri ConstructDownloadCenterUri(DownloadCenterTypes.Host host,
             DownloadCenterTypes.Environment environment, string language, string path)
         {
             var objectName = string.Format("{0}{1}BaseUrl", host, environment);

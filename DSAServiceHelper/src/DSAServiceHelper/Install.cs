@@ -91,11 +91,11 @@ namespace DSAServiceHelper
             }
         }
 
-        private static string GetExeFromZip(string installFilePath, string installFileName)
+        private static string GetExeFromZip(string downloadDirectory, string installFileName)
         {
             string installFile;
-            string zipPath = Path.Combine(installFilePath, installFileName);
-            string extractPath = Path.Combine(installFilePath, "extract" + installFileName);
+            string zipPath = Path.Combine(downloadDirectory, installFileName);
+            string extractPath = Path.Combine(downloadDirectory, "extract" + installFileName);
             if (Directory.Exists(extractPath))
             {
                 // cleanup for future install attempts

@@ -175,18 +175,18 @@ namespace DSATray
             Assembly assembly = Assembly.GetExecutingAssembly();
             string assemblyVersion = assembly.GetName().Version.ToString();
 
-            string location;
+            string fileVersion;
             try
             {
-                location = FileVersionInfo.GetVersionInfo(assembly.Location)
+                fileVersion = FileVersionInfo.GetVersionInfo(assembly.Location)
                     .FileVersion;
             }
             catch(NotSupportedException)
             {
-                location = "Unknown EXE version";
+                fileVersion = "Unknown EXE version";
             }
 
-            LoggingController.TraceInformation($"Started version {assemblyVersion} ({location})");
+            LoggingController.TraceInformation($"Started version {assemblyVersion} ({fileVersion})");
 
             if (!int.TryParse(ConfigurationManager.AppSettings[SCAN_CHECK_INTERVAL_SETTING], out this._scanCheckInterval))
             {
