@@ -1,6 +1,7 @@
 using System;
 using DSACore;
 using DSACore.WcfModels;
+using DSAUtility;
 using System.ServiceModel;
 
 namespace DSACommunicationService
@@ -39,9 +40,9 @@ namespace DSACommunicationService
             {
                 switch (setting)
                 {
-                    case "LogDirectory":
+                    case Common.LOG_DIRECTORY_SETTING:
                         return SettingsController.LogDirectory;
-                    case "DownloadDirectory":
+                    case Common.DOWNLOAD_DIRECTORY_SETTING:
                         return SettingsController.DownloadDirectory;
                 }
             }
@@ -57,7 +58,7 @@ namespace DSACommunicationService
         {
             try
             {
-                if (setting == "ConcurrentDownloads")
+                if (setting == Common.CONCURRENT_DOWNLOADS_SETTING)
                     return SettingsController.ConcurrentDownloads;
             }
             catch (Exception)
@@ -84,10 +85,10 @@ namespace DSACommunicationService
             {
                 switch (setting)
                 {
-                    case "LogDirectory":
+                    case Common.LOG_DIRECTORY_SETTING:
                         SettingsController.LogDirectory = value;
                         break;
-                    case "DownloadDirectory":
+                    case Common.DOWNLOAD_DIRECTORY_SETTING:
                         SettingsController.DownloadDirectory = value;
                         break;
                 }
@@ -102,7 +103,7 @@ namespace DSACommunicationService
         {
             try
             {
-                if (setting == "ConcurrentDownloads")
+                if (setting == Common.CONCURRENT_DOWNLOADS_SETTING)
                     SettingsController.ConcurrentDownloads = value;
             }
             catch (Exception e)

@@ -376,7 +376,7 @@ namespace DSACore
 
         private static string GetDefaultLoggingDirectory()
         {
-            return Path.Combine(Path.GetTempPath(), "IntelDLM");
+            return Path.Combine(Path.GetTempPath(), LoggingController.LOG_DIRECTORY_NAME);
         }
 
         private static bool IsValidDirectory(string directory)

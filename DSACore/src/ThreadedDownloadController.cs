@@ -135,7 +135,7 @@ namespace DSACore
                     return;
                 }
                 
-                request.Timeout = 10000;
+                request.Timeout = DownloadController.ResponseTimeout;
 
                 if (ResumeLocation != 0)
                 {

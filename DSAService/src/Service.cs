@@ -49,7 +49,7 @@ namespace DSAService
 
                 // Initialize the logger
                 LoggingController.SkipSessionLog = true;
-                LoggingController.Initialize(SettingsController.LogDirectory, "debugFile.log");
+                LoggingController.Initialize(SettingsController.LogDirectory, LoggingController.DEFAULT_TRACE_LOG_FILENAME);
                 DSAUtility.DownloadController.DsaUserAgent = SettingsController.DsaVersionString;
 
                 Assembly asm = Assembly.GetExecutingAssembly();
@@ -145,7 +145,7 @@ namespace DSAService
             CanHandleSessionChangeEvent = true;
             CanPauseAndContinue = true;
             CanShutdown = true;
-            ServiceName = "DSAService";
+            ServiceName = Common.DSA_SERVICE_NAME;
         }
 
         /// <summary>
@@ -154,11 +154,11 @@ namespace DSAService
         private void InitializeEventLog()
         {
             _eventLog = new EventLog();
-            if (!EventLog.SourceExists("DSAService"))
+            if (!EventLog.SourceExists(Common.DSA_SERVICE_NAME))
             {
-                EventLog.CreateEventSource("DSAService", null);
+                EventLog.CreateEventSource(Common.DSA_SERVICE_NAME, null);
             }
-            _eventLog.Source = "DSAService";
+            _eventLog.Source = Common.DSA_SERVICE_NAME;
         }
 
         /// <summary>

@@ -95,7 +95,7 @@ namespace DSAServiceHelper
         {
             string installFile;
             string zipPath = Path.Combine(downloadDirectory, installFileName);
-            string extractPath = Path.Combine(downloadDirectory, "extract" + installFileName);
+            string extractPath = Path.Combine(downloadDirectory, DSAUtility.Common.ZIP_EXTRACT_DIRECTORY_PREFIX + installFileName);
             if (Directory.Exists(extractPath))
             {
                 // cleanup for future install attempts

@@ -42,7 +42,7 @@ namespace DSAServiceHelper
             {
                 using (var client = new DsaClient())
                 {
-                    logDirectory = client.GetStringSetting("LogDirectory");
+                    logDirectory = client.GetStringSetting(DSAUtility.Common.LOG_DIRECTORY_SETTING);
                 }
             }
             catch
@@ -76,7 +76,7 @@ namespace DSAServiceHelper
 
             switch (args[0])
             {
-                case "resolve":
+                case DSAUtility.Common.RESOLVE_DOWNLOAD_DIRECTORY_COMMAND:
                     // DsaServiceHelper.exe resolve sessionId
                     try
                     {
@@ -103,7 +103,7 @@ namespace DSAServiceHelper
 
                     break;
 
-                case "selfupdate":
+                case DSAUtility.Common.SELF_UPDATE_COMMAND:
                     try
                     {
                         if (IsProcessRunningAsAdmin())
@@ -126,7 +126,7 @@ namespace DSAServiceHelper
 
                     break;
 
-                case "install":
+                case DSAUtility.Common.INSTALL_COMMAND:
                     // DSAServicehelper.exe install sessionId downloadCenterRecordId
                     try
                     {
@@ -161,16 +161,16 @@ namespace DSAServiceHelper
 
                     break;
 
-                case "installstartup":
+                case DSAUtility.Common.INSTALL_STARTUP_COMMAND:
                     try
                     {
                         SelfUpdate.StartService();
                         System.Diagnostics.Process.Start(Resources.Resources.DsaUrl);
 
-                        var trayProcesses = Process.GetProcessesByName("DSATray");
+                        var trayProcesses = Process.GetProcessesByName(DSAUtility.Common.DSA_TRAY_PROCESS_NAME);
                         if (trayProcesses.Length == 0)
                         {
-                            Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Intel Driver and Support Assistant", "DSATray.exe"));
+                            Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), DSAUtility.Common.DSA_INSTALL_DIR, DSAUtility.Common.DSA_TRAY_EXE_FILENAME));
                         }
 
                         exitCode = 0;

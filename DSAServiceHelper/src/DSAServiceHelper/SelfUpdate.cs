@@ -45,7 +45,7 @@ namespace DSAServiceHelper
                     return false;
                 }
 
-                downloadDirectory = client.GetStringSetting("DownloadDirectory");
+                downloadDirectory = client.GetStringSetting(Common.DOWNLOAD_DIRECTORY_SETTING);
                 if (string.IsNullOrWhiteSpace(downloadDirectory))
                 {
                     downloadDirectory = Resolve.GetDownloadDirectory();
@@ -61,7 +61,7 @@ namespace DSAServiceHelper
             try
             {
                 // Tray
-                var trayProcesses = Process.GetProcessesByName("DSATray");
+                var trayProcesses = Process.GetProcessesByName(Common.DSA_TRAY_PROCESS_NAME);
                 if (trayProcesses.Length != 0)
                 {
                     foreach (var process in trayProcesses)
@@ -72,7 +72,7 @@ namespace DSAServiceHelper
                 }
 
                 // Service
-                var service = new ServiceController("DSAService");
+                var service = new ServiceController(Common.DSA_SERVICE_NAME);
                 try
                 {
                     if (service.Status == ServiceControllerStatus.Running)
@@ -119,12 +119,12 @@ namespace DSAServiceHelper
             try
             {
                 // Tray
-                var trayProcesses = Process.GetProcessesByName("DSATray");
+                var trayProcesses = Process.GetProcessesByName(Common.DSA_TRAY_PROCESS_NAME);
                 if (trayProcesses.Length == 0)
                 {
                     var is64BitOs = Environment.Is64BitOperatingSystem;
                     var dsaLocation = is64BitOs ? Environment.SpecialFolder.ProgramFilesX86 : Environment.SpecialFolder.ProgramFiles;
-                    var trayPath = Path.Combine(Environment.GetFolderPath(dsaLocation), "Intel Driver and Support Assistant", "DSATray.exe");
+                    var trayPath = Path.Combine(Environment.GetFolderPath(dsaLocation), Common.DSA_INSTALL_DIR, Common.DSA_TRAY_EXE_FILENAME);
                     Process.Start(trayPath);
                     ConditionalLoggingController.TraceInformation("SelfUpdate: Tray started");
                 }
@@ -148,7 +148,7 @@ namespace DSAServiceHelper
         /// <returns>A value indicating success</returns>
         internal static bool StartService()
         {
-            using (var service = new ServiceController("DSAService"))
+            using (var service = new ServiceController(Common.DSA_SERVICE_NAME))
             {
                 if (service.Status != ServiceControllerStatus.Running)
                 {

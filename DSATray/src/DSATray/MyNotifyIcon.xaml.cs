@@ -158,7 +158,7 @@ namespace DSATray
             {
                 using (DsaClient client = new DsaClient())
                 {
-                    logDirectory = client.GetStringSetting("LogDirectory");
+                    logDirectory = client.GetStringSetting(Common.LOG_DIRECTORY_SETTING);
                 }
             }
             catch
@@ -170,7 +170,7 @@ namespace DSATray
 
             // Initialize the Logging Controller
             LoggingController.SkipSessionLog = true;
-            LoggingController.Initialize(logDirectory, "dsaTray.log");
+            LoggingController.Initialize(logDirectory, Common.TRAY_LOG_FILE);
 
             Assembly assembly = Assembly.GetExecutingAssembly();
             string assemblyVersion = assembly.GetName().Version.ToString();

@@ -43,10 +43,10 @@ namespace DSATray.ViewModels
             using (var dsaClient = new DsaClient())
             {
                 //  read settings from the service
-                LogDirectory = dsaClient.GetStringSetting("LogDirectory");
-                DownloadDirectory = dsaClient.GetStringSetting("DownloadDirectory");
+                LogDirectory = dsaClient.GetStringSetting(Common.LOG_DIRECTORY_SETTING);
+                DownloadDirectory = dsaClient.GetStringSetting(Common.DOWNLOAD_DIRECTORY_SETTING);
                 Language = dsaClient.GetLanguageSetting();
-                ConcurrentDownloads = dsaClient.GetIntSetting("ConcurrentDownloads") ?? 1;
+                ConcurrentDownloads = dsaClient.GetIntSetting(Common.CONCURRENT_DOWNLOADS_SETTING) ?? 1;
                 ScanFrequency = (int)dsaClient.GetAutoCheckScanFrequencySetting();
             }
 
@@ -309,10 +309,10 @@ namespace DSATray.ViewModels
                 using (var dsaClient = new DsaClient())
                 {
                     //  write settings to the service
-                    dsaClient.SetStringSetting("LogDirectory", LogDirectory);
-                    dsaClient.SetStringSetting("DownloadDirectory", DownloadDirectory);
+                    dsaClient.SetStringSetting(Common.LOG_DIRECTORY_SETTING, LogDirectory);
+                    dsaClient.SetStringSetting(Common.DOWNLOAD_DIRECTORY_SETTING, DownloadDirectory);
                     dsaClient.SetLanguageSetting(Language);
-                    dsaClient.SetIntSetting("ConcurrentDownloads", ConcurrentDownloads);
+                    dsaClient.SetIntSetting(Common.CONCURRENT_DOWNLOADS_SETTING, ConcurrentDownloads);
                     dsaClient.SetAutoCheckScanFrequencySetting((AutoCheckScanFrequency) ScanFrequency);
                     
 
@@ -347,10 +347,10 @@ namespace DSATray.ViewModels
                 using (var dsaClient = new DsaClient())
                 {
                     //  read settings from the service
-                    LogDirectory = dsaClient.GetStringSetting("LogDirectory");
-                    DownloadDirectory = dsaClient.GetStringSetting("DownloadDirectory");
+                    LogDirectory = dsaClient.GetStringSetting(Common.LOG_DIRECTORY_SETTING);
+                    DownloadDirectory = dsaClient.GetStringSetting(Common.DOWNLOAD_DIRECTORY_SETTING);
                     Language = dsaClient.GetLanguageSetting();
-                    ConcurrentDownloads = dsaClient.GetIntSetting("ConcurrentDownloads") ?? 1;
+                    ConcurrentDownloads = dsaClient.GetIntSetting(Common.CONCURRENT_DOWNLOADS_SETTING) ?? 1;
                     ScanFrequency = (int)dsaClient.GetAutoCheckScanFrequencySetting();
                 }
 
