@@ -251,11 +251,9 @@ namespace DSAService
 
         private Guid GetServiceGuid()
         {
-            Guid serviceGuid = new Guid(
+            return new Guid(
                 ((GuidAttribute)Attribute.GetCustomAttributes(typeof(Service).Assembly, 
                     typeof(GuidAttribute), true)[0]).Value);
-
-            return serviceGuid;
         }
         #endregion
     }

@@ -65,7 +65,7 @@ namespace DSAUtility
             var stringValue = value as string;
             if (stringValue != null)
             {
-                return new XElement(name, (string)value);
+                return new XElement(name, stringValue);
             }
             var valueList = value as List<Dictionary<string, object>>;
             if (valueList != null) // if it is a list of dictionaries

@@ -106,7 +106,6 @@ namespace Intel.DSADownloadCenter
 
         public string ComputeHash(Stream inputStream)
         {
-            string hash;
             using (var md5 = MD5.Create())
             {
                 var sb = new StringBuilder();
@@ -115,9 +114,8 @@ namespace Intel.DSADownloadCenter
                 {
                     sb.Append(b.ToString("x2"));
                 }
-                hash = sb.ToString();
+                return sb.ToString();
             }
-            return hash;
         }
 
         private DownloadCenterFile ReadDownloadCenterFileFromXml(XmlNode fileXmlNode, List<string> messageList)
