@@ -84,15 +84,15 @@ namespace DSACore
 
             var DrvInfoList = new List<Driver>();
 
-            var devinfo = SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, (DIGCF_PRESENT | DIGCF_ALLCLASSES));
+            var deviceInfoSet = SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, (DIGCF_PRESENT | DIGCF_ALLCLASSES));
             IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
 
             try
             {
                 // Walk through the device list
-                while (SetupDiEnumDeviceInfo(devinfo, DeviceIndex, ref DevInfo))
+                while (SetupDiEnumDeviceInfo(deviceInfoSet, DeviceIndex, ref DevInfo))
                 {
-                    if (!SetupDiGetDeviceRegistryProperty(devinfo, ref DevInfo, SPDRP_HARDWAREID, ref dataType, buffer, bufferSize, ref requiredSize))
+                    if (!SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref DevInfo, SPDRP_HARDWAREID, ref dataType, buffer, bufferSize, ref requiredSize))
                     {
                         LoggingController.TraceWarning($"Software Detection: Failed to read the hardware id of device {DeviceIndex}: {Marshal.GetLastWin32Error()}");
                         DeviceIndex++;
@@ -109,7 +109,7 @@ namespace DSACore
                         var data = new byte[dataSize];
 
                         bool? isInstalled = null;
-                        if (SetupDiGetDeviceRegistryProperty(devinfo, ref DevInfo, SPDRP_INSTALL_STATE, ref dataType, data, dataSize, ref requiredSize))
+                        if (SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref DevInfo, SPDRP_INSTALL_STATE, ref dataType, data, dataSize, ref requiredSize))
                         {
                             isInstalled = BitConverter.ToInt32(data, 0) == 0;
                         }
@@ -122,7 +122,7 @@ namespace DSACore
                         {
                             try
                             {
-                                if (!SetupDiBuildDriverInfoList(devinfo, ref DevInfo, SPDIT_COMPATDRIVER))
+                                if (!SetupDiBuildDriverInfoList(deviceInfoSet, ref DevInfo, SPDIT_COMPATDRIVER))
                                 {
                                     throw new Exception(Marshal.GetLastWin32Error().ToString());
                                 }
@@ -131,7 +131,7 @@ namespace DSACore
                                 DrvData.cbSize = Marshal.SizeOf(typeof(Driver.SP_DRVINFO_DATA));
                                 var idx = 0;
 
-                                var found = SetupDiEnumDriverInfo(devinfo, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
+                                var found = SetupDiEnumDriverInfo(deviceInfoSet, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
                                 while (found)
                                 {
                                     var d = new DSACore.Models.Driver { DriverData = DrvData, DeviceHardwareId = deviceHardwareId };
@@ -145,7 +145,7 @@ namespace DSACore
 
                                     LoggingController.TraceInformation($"Software Detection: Found driver {d.Description} (version: {d.VersionString}, date: {d.DetectedDriverDate.ToShortDateString()}) on this computer");
 
-                                    GetDriverInfoDetail(devinfo, ref DevInfo, ref DrvData, d);
+                                    GetDriverInfoDetail(deviceInfoSet, ref DevInfo, ref DrvData, d);
 
                                     if (!string.IsNullOrWhiteSpace(d.InfFile))
                                     {
@@ -173,7 +173,7 @@ namespace DSACore
 
                                     //Call SetupDiEnumDriverInfo again with idx+1 to get the next driver in the list
                                     idx++;
-                                    found = SetupDiEnumDriverInfo(devinfo, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
+                                    found = SetupDiEnumDriverInfo(deviceInfoSet, ref DevInfo, SPDIT_COMPATDRIVER, idx, ref DrvData);
                                 }
                             }
                             catch (Exception e)
@@ -182,7 +182,7 @@ namespace DSACore
                             }
                             finally
                             {
-                                SetupDiDestroyDriverInfoList(devinfo, ref DevInfo, SPDIT_COMPATDRIVER);
+                                SetupDiDestroyDriverInfoList(deviceInfoSet, ref DevInfo, SPDIT_COMPATDRIVER);
                             }
                         }
                     }
@@ -195,7 +195,7 @@ namespace DSACore
             }
             finally
             {
-                SetupDiDestroyDeviceInfoList(devinfo);
+                SetupDiDestroyDeviceInfoList(deviceInfoSet);
                 Marshal.FreeHGlobal(buffer);
             }
 
@@ -307,7 +307,7 @@ namespace DSACore
             return IsOS(OS_ANYSERVER);
         }
 
-        private static void GetDriverInfoDetail(IntPtr devinfo, ref SP_DEVINFO_DATA devInfoSet,
+        private static void GetDriverInfoDetail(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData,
                                                 ref Driver.SP_DRVINFO_DATA drvData,
                                                 DSACore.Models.Driver d)
         {
@@ -321,7 +321,7 @@ namespace DSACore
                     cbSize = 1584
                 }; // size for 64-bit operating system
 
-                if (!SetupDiGetDriverInfoDetail(devinfo, ref devInfoSet, ref drvData, ref detailData,
+                if (!SetupDiGetDriverInfoDetail(deviceInfoSet, ref deviceInfoData, ref drvData, ref detailData,
                                                 bufferSize, ref requiredSize))
                 {
                     var err = Marshal.GetLastWin32Error();
@@ -337,7 +337,7 @@ namespace DSACore
                     cbSize = 1570
                 }; // size for 32-bit operating system
 
-                if (!SetupDiGetDriverInfoDetail(devinfo, ref devInfoSet, ref drvData, ref detailData,
+                if (!SetupDiGetDriverInfoDetail(deviceInfoSet, ref deviceInfoData, ref drvData, ref detailData,
                                                 bufferSize, ref requiredSize))
                 {
                     var err = Marshal.GetLastWin32Error();
